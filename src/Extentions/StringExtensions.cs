@@ -1,0 +1,25 @@
+using Microsoft.AspNetCore.Html;
+
+namespace MelveVo.Plugin.Payments.RedsysPayment.Extentions;
+
+public static class StringExtensions
+{
+    public static IHtmlContent ConvertToHtmlString(this string text)
+    {
+        if (string.IsNullOrWhiteSpace(text))
+            return new HtmlString(string.Empty);
+
+        text = text.Replace("\r\n", "<br />");
+
+        return new HtmlString(text);
+    }
+
+    public static string FixIllegalJavaScriptChars(this string text)
+    {
+        if (string.IsNullOrWhiteSpace(text))
+            return text;
+
+        text = text.Replace("'", "\\x27");
+        return text;
+    }
+}

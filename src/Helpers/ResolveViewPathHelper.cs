@@ -1,0 +1,47 @@
+using MelveVo.Plugin.Payments.RedsysPayment.Infrastructure.Cache;
+using Nop.Core.Caching;
+using Nop.Core.Infrastructure;
+using Nop.Services.Themes;
+
+namespace MelveVo.Plugin.Payments.RedsysPayment.Helpers;
+
+public class ResolveViewPathHelper
+{
+    public static async Task<string> GetViewPathAsync(string viewname)
+    {
+        if (!viewname.EndsWith(".cshtml", StringComparison.InvariantCultureIgnoreCase))
+        {
+            viewname += ".cshtml";
+        }
+
+        return await GetThemesPathAsync(viewname);
+    }
+
+    public static async Task<string> GetThemesPathAsync(string file)
+    {
+        var currentThemeName = await EngineContext.Current.Resolve<IThemeContext>().GetWorkingThemeNameAsync();
+
+        var localizationService = EngineContext.Current.Resolve<IStaticCacheManager>();
+        var cacheKey = localizationService.PrepareKeyForDefaultCache(
+            ModelCacheEventConsumer.THEMES_PATH_CacheKey, currentThemeName, file);
+
+        return await localizationService.GetAsync(cacheKey, () =>
+        {
+            var fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
+            var path = "/Plugins/" + RedsysPayments.SystemName + "/Themes/" + currentThemeName + "/Views/" + file;
+            if (!fileProvider.FileExists(fileProvider.MapPath(path)))
+            {
+                path = "/Plugins/" + RedsysPayments.SystemName + "/Themes/DefaultClean/Views/" + file;
+                if (!fileProvider.FileExists(fileProvider.MapPath(path)))
+                {
+                    path = PluginLog.Folder + RedsysPayments.SystemName + "/Themes/" + currentThemeName + "/Views/" + file;
+                    if (!fileProvider.FileExists(fileProvider.MapPath(path)))
+                    {
+                        path = PluginLog.Folder + RedsysPayments.SystemName + "/Themes/DefaultClean/Views/" + file;
+                    }
+                }
+            }
+            return path;
+        });
+    }
+}

@@ -1,0 +1,17 @@
+using Nop.Web.Framework.Models;
+
+namespace MelveVo.Plugin.Payments.RedsysPayment.Models;
+
+public record PendingModel : BaseNopModel
+{
+    #region Properties
+
+    public string RefreshUrl { get; set; }
+    public int RefreshSeconds { get; set; }
+    public bool Finished { get; set; }
+
+    public string BackUrl { get; set; }
+    public string BackText { get; set; }
+
+    #endregion
+}

@@ -1,0 +1,50 @@
+using Microsoft.AspNetCore.Routing;
+using Nop.Web.Framework.Mvc.Routing;
+using Nop.Web.Infrastructure;
+
+namespace MelveVo.Plugin.Payments.RedsysPayment
+{
+    public class RouteProvider : BaseRouteProvider, IRouteProvider
+    {
+        #region Methods
+
+        public void RegisterRoutes(IEndpointRouteBuilder endpointRouteBuilder)
+        {
+            var language_pattern = GetLanguageRoutePattern();
+            language_pattern += "/";
+            
+            endpointRouteBuilder.MapControllerRoute(
+                RedsysDefaults.NotificationRoute,
+                RedsysDefaults.NotificationUrl,
+                new { controller = "RedsysPayment", action = "Notification" });
+
+            endpointRouteBuilder.MapControllerRoute(
+                RedsysDefaults.RedirectHandlerRoute,
+                language_pattern + RedsysDefaults.RedirectHandlerUrl,
+                new { controller = "RedsysPayment", action = "RedirectHandler" });
+
+            endpointRouteBuilder.MapControllerRoute(
+                RedsysDefaults.StartPaymentRoute,
+                language_pattern + RedsysDefaults.StartPaymentUrl,
+                new { controller = "RedsysPayment", action = "StartPayment" });
+
+            endpointRouteBuilder.MapControllerRoute(
+                RedsysDefaults.ReturnHandlerRoute,
+                language_pattern + RedsysDefaults.ReturnHandlerUrl,
+                new { controller = "RedsysPayment", action = "ReturnHandler" });
+
+            endpointRouteBuilder.MapControllerRoute(
+                RedsysDefaults.CancelHandlerRoute,
+                language_pattern + RedsysDefaults.CancelHandlerUrl,
+                new { controller = "RedsysPayment", action = "CancelHandler" });
+        }
+
+        #endregion
+
+        #region Properties
+
+        public int Priority => -100;
+
+        #endregion
+    }
+}
