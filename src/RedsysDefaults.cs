@@ -57,7 +57,7 @@ public static class RedsysDefaults
     /// <summary>
     /// Gets the value for url that handle redirected to payment gateway
     /// </summary>
-    public static string RedirectHandlerUrl => $"{RedirectHandlerRoute}/{{orderGuid}}/{{ticketId}}/{{language}}/{{mobile}}";
+    public static string RedirectHandlerUrl => $"{RedirectHandlerRoute}/{{orderGuid}}";
 
     /// <summary>
     /// Gets the value for route that starts with payment gateway redirected
@@ -67,7 +67,7 @@ public static class RedsysDefaults
     /// <summary>
     /// Gets the value for url that starts with payment gateway redirected
     /// </summary>
-    public static string StartPaymentUrl => $"{StartPaymentRoute}/{{orderNumber}}/{{language}}";
+    public static string StartPaymentUrl => StartPaymentRoute;
 
     /// <summary>
     /// Gets the value for route that handle return from payment gateway
@@ -77,7 +77,7 @@ public static class RedsysDefaults
     /// <summary>
     /// Gets the value for url that handle return from payment gateway
     /// </summary>
-    public static string ReturnHandlerUrl => $"{ReturnHandlerRoute}/{{guid}}/{{language}}";
+    public static string ReturnHandlerUrl => $"{ReturnHandlerRoute}/{{customerGuid}}/{{orderGuid}}";
 
     /// <summary>
     /// Gets the value for route that handle rejection from payment gateway
@@ -87,7 +87,7 @@ public static class RedsysDefaults
     /// <summary>
     /// Gets the value for url that handle rejection from payment gateway
     /// </summary>
-    public static string CancelHandlerUrl => $"{CancelHandlerRoute}/{{guid}}/{{language}}";
+    public static string CancelHandlerUrl => $"{CancelHandlerRoute}/{{customerGuid}}/{{orderGuid}}";
 
     /// <summary>
     /// Gets the value for route that handle notification requests
@@ -97,7 +97,7 @@ public static class RedsysDefaults
     /// <summary>
     /// Gets the value for url that handle notification requests
     /// </summary>
-    public static string NotificationUrl => $"{NotificationRoute}/{{guid}}/{{rejected}}/{{language}}";
+    public static string NotificationUrl => NotificationRoute;
 
     /// <summary>
     /// Gets the value for maximum url length
@@ -147,6 +147,16 @@ public static class RedsysDefaults
     /// Gets the value for days that we want to keep failed or pending orders before we delete it
     /// </summary>
     public static int PendingAttemptRetentionDays => 7;
+
+    /// <summary>
+    /// Gets the value for key group of customer attributes
+    /// </summary>
+    public static string CustomerAttributeNamespace => "Customer";
+
+    /// <summary>
+    /// Gets the value for state of a pending attempt whose payment arrived and whose order is being finalized
+    /// </summary>
+    public static string PendingPaymentState => "PendingFinalize";
 
     #endregion
 
@@ -227,7 +237,77 @@ public static class RedsysDefaults
     /// <summary>
     /// Gets the value of logo for payment method for bizum payments
     /// </summary>
-    public static string BizumImagePath => "Plugins/redsyspayment/Content/icon.gif";
+    public static string BizumImagePath => "~/Plugins/Payments.RedsysPayment/Content/icon.gif";
+
+    #endregion
+
+    #region Redsys codes
+
+    /// <summary>
+    /// Gets the value for transaction type of a pre-authorization, which authorizes and does not charge
+    /// </summary>
+    public static string TransactionTypeAuthorize => "1";
+
+    /// <summary>
+    /// Gets the value for Ds_State of a queried operation that is still in progress
+    /// </summary>
+    public static string QueryStateInProgress => "P";
+
+    /// <summary>
+    /// Gets the value for Ds_State of a queried operation that is finished
+    /// </summary>
+    public static string QueryStateConfirmed => "F";
+
+    /// <summary>Signature error</summary>
+    public const string ErrorSignature = "SIS0042";
+
+    /// <summary>Notification error</summary>
+    public const string ErrorNotification = "SIS0041";
+
+    /// <summary>Malformed request</summary>
+    public const string ErrorXmlStructure = "SIS0007";
+
+    /// <summary>Request with invalid content</summary>
+    public const string ErrorXmlContent = "SIS0431";
+
+    /// <summary>Operation not allowed through this entry</summary>
+    public const string ErrorWrongFunction = "SIS0218";
+
+    /// <summary>Payment method not allowed for the terminal</summary>
+    public const string ErrorProcessType = "SIS0252";
+
+    /// <summary>Unknown merchant or terminal</summary>
+    public const string ErrorMerchantConfig = "SIS0026";
+
+    /// <summary>Transaction type not allowed; a signed request from a known merchant got this far</summary>
+    public const string ErrorResponseModeInvalid = "SIS0015";
+
+    #endregion
+
+    #region Languages (Ds_Merchant_ConsumerLanguage)
+
+    public static string Language_Spanish => "001";
+    public static string Language_English => "002";
+    public static string Language_Catalan => "003";
+    public static string Language_French => "004";
+    public static string Language_Netherlands => "006";
+    public static string Language_Italian => "007";
+    public static string Language_Swedish => "008";
+    public static string Language_Portuguese => "009";
+    public static string Language_Valencian => "010";
+    public static string Language_Polish => "011";
+    public static string Language_Galician => "012";
+    public static string Language_Basque => "013";
+    public static string Language_Bulgarian => "100";
+    public static string Language_Croatian => "191";
+    public static string Language_Danish => "208";
+    public static string Language_Estonian => "233";
+    public static string Language_Finnish => "246";
+    public static string Language_Greek => "300";
+    public static string Language_Latvian => "428";
+    public static string Language_Lithuanian => "440";
+    public static string Language_NorskNy => "578";
+    public static string Language_Russian => "643";
 
     #endregion
 

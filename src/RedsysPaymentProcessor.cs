@@ -9,7 +9,6 @@ using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Core.Infrastructure;
 using Nop.Services.Configuration;
-using Nop.Services.Helpers;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Orders;
@@ -40,7 +39,7 @@ public class RedsysPaymentProcessor : BasePlugin, IPaymentMethod
     private readonly PaymentSettings _paymentSettings;
     private readonly RedsysPaymentSettings _redsysPaymentSettings;
     private readonly bool _showDebugInfo;
-    private readonly FNSLogger _fnsLogger;
+    private readonly PluginLog _fnsLogger;
 
     #endregion
 
@@ -59,7 +58,7 @@ public class RedsysPaymentProcessor : BasePlugin, IPaymentMethod
         ILogger logger,
         PaymentSettings paymentSettings,
         RedsysPaymentSettings redsysPaymentSettings,
-        FNSLogger fnsLogger)
+        PluginLog fnsLogger)
     {
         _httpContextAccessor = httpContextAccessor;
         _nopUrlHelper = nopUrlHelper;

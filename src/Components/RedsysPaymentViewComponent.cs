@@ -9,7 +9,6 @@ using Nop.Core.Domain.Orders;
 using Nop.Services.Customers;
 using Nop.Services.Localization;
 using Nop.Services.Orders;
-using Nop.Services.Helpers;
 using Nop.Services.Logging;
 using Nop.Web.Framework.Components;
 using Nop.Web.Framework.Mvc.Routing;
@@ -36,7 +35,7 @@ public class RedsysPaymentViewComponent(IRedsysPaymentManager redsysPaymentManag
     OrderSettings orderSettings,
     RedsysPaymentSettings redsysPaymentSettings,
     TestDataPlugin vsn,
-    ZENDATRALogger zendatraLogger) : NopViewComponent
+    PluginLog zendatraLogger) : NopViewComponent
 {
     private readonly IRedsysPaymentManager _redsysManager = redsysPaymentManager;
     private readonly ICustomerService _customerService = customerService;
@@ -51,7 +50,7 @@ public class RedsysPaymentViewComponent(IRedsysPaymentManager redsysPaymentManag
     private readonly OrderSettings _orderSettings = orderSettings;
     private readonly TestDataPlugin _tdPlugin = vsn;
     private readonly bool _showDebugInfo = redsysPaymentSettings.showDebugInfo;
-    private readonly ZENDATRALogger _zendatraLogger = zendatraLogger;
+    private readonly PluginLog _zendatraLogger = zendatraLogger;
 
     public async Task<IViewComponentResult> InvokeAsync()
     {

@@ -14,7 +14,6 @@ using Nop.Core;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
 using Nop.Services.Customers;
-using Nop.Services.Helpers;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Messages;
@@ -44,7 +43,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Controllers
         private readonly IShoppingCartService _shoppingCartService;
         private readonly OrderSettings _orderSettings;
         private readonly bool _showDebugInfo;
-        private readonly ZENDATRALogger _zendatraLogger;
+        private readonly PluginLog _zendatraLogger;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="RedsysPaymentController"/> class.
@@ -77,7 +76,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Controllers
             IShoppingCartService shoppingCartService,
             OrderSettings orderSettings,
             RedsysPaymentSettings redsysPaymentSettings,
-            ZENDATRALogger zendatraLogger)
+            PluginLog zendatraLogger)
         {
             _redsysPaymentManager = redsysPaymentManager;
             _paymentPluginManager = paymentPluginManager;
@@ -330,7 +329,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Controllers
                     order,
                     $"{handler}: Redsys order {outcome?.OrderNumber}, state {outcome?.State}, signaled response {outcome?.Response}.",
                     displayToCustomer: false,
-                    saveToDb: false);
+                    error: false);
 
                 if (differentCustomer)
                     return await RenderErrorAsync(message);
@@ -343,7 +342,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Controllers
             var pendingAttempts = await _redsysPaymentManager.GetPendingAttemptsAsync(customer, orderGuid);
             var pending = pendingAttempts.FirstOrDefault();
 
-            if (pending != null && pending.State == "Pending")
+            if (pending != null && pending.State == RedsysPendingAttemptState.Started)
             {
                 await _redsysPaymentManager.MarkPendingAttemptAsync(
                     customer,

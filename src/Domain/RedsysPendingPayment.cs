@@ -46,4 +46,19 @@ public class RedsysPendingAttempt
     public int OrderId { get; set; }
 
     public string Note { get; set; }
+
+    public bool Completed { get; set; }
+
+    public string RedsysOrderStatus { get; set; }
+
+    public Nop.Core.Domain.Orders.OrderStatus? StatusWhenFinished { get; set; }
+
+    public string TransactionId { get; set; }
+
+    public DateTime? SentToNop { get; set; }
+}
+
+public static class RedsysOrderStatuses
+{
+    public const string Refunded = "Refunded";
 }

@@ -1,4 +1,3 @@
-using Nop.Core.Http.Extensions;
 
 namespace MelveVo.Plugin.Payments.RedsysPayment.Helpers;
 
@@ -10,11 +9,11 @@ public static class RedsysLanguageHelper
     private static readonly Dictionary<string, string> s_codes = new(StringComparer.OrdinalIgnoreCase)
     {
         ["es"] = RedsysDefaults.Language_Spanish,
-        ["cat"] = RedsysDefaults.Language_Catalan,
+        ["ca"] = RedsysDefaults.Language_Catalan,
         ["fr"] = RedsysDefaults.Language_French,
         ["en"] = RedsysDefaults.Language_English,
-        ["it"] = RedsysDefaults.Language_German,
-        ["no"] = RedsysDefaults.Language_Dutch,
+        ["it"] = RedsysDefaults.Language_Italian,
+        ["no"] = RedsysDefaults.Language_NorskNy,
         ["sv"] = RedsysDefaults.Language_Swedish,
         ["pt"] = RedsysDefaults.Language_Portuguese,
         ["val"] = RedsysDefaults.Language_Valencian,
@@ -22,7 +21,7 @@ public static class RedsysLanguageHelper
         ["da"] = RedsysDefaults.Language_Danish,
         ["ru"] = RedsysDefaults.Language_Russian,
         ["eu"] = RedsysDefaults.Language_Basque,
-        ["br"] = RedsysDefaults.Language_Bulgarian,
+        ["bg"] = RedsysDefaults.Language_Bulgarian,
         ["et"] = RedsysDefaults.Language_Estonian,
         ["fi"] = RedsysDefaults.Language_Finnish,
         ["el"] = RedsysDefaults.Language_Greek,

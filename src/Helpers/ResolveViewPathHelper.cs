@@ -28,16 +28,16 @@ public class ResolveViewPathHelper
         return await localizationService.GetAsync(cacheKey, () =>
         {
             var fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
-            var path = "/Plugins/" + RedsysPayments.SystemName + "/Themes/" + currentThemeName + "/Views/" + file;
+            var path = "/Plugins/" + PluginLog.SystemName + "/Themes/" + currentThemeName + "/Views/" + file;
             if (!fileProvider.FileExists(fileProvider.MapPath(path)))
             {
-                path = "/Plugins/" + RedsysPayments.SystemName + "/Themes/DefaultClean/Views/" + file;
+                path = "/Plugins/" + PluginLog.SystemName + "/Themes/DefaultClean/Views/" + file;
                 if (!fileProvider.FileExists(fileProvider.MapPath(path)))
                 {
-                    path = PluginLog.Folder + RedsysPayments.SystemName + "/Themes/" + currentThemeName + "/Views/" + file;
+                    path = PluginLog.Folder + PluginLog.SystemName + "/Themes/" + currentThemeName + "/Views/" + file;
                     if (!fileProvider.FileExists(fileProvider.MapPath(path)))
                     {
-                        path = PluginLog.Folder + RedsysPayments.SystemName + "/Themes/DefaultClean/Views/" + file;
+                        path = PluginLog.Folder + PluginLog.SystemName + "/Themes/DefaultClean/Views/" + file;
                     }
                 }
             }

@@ -4,13 +4,11 @@ using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
-using Nop.Core.Http.Extensions;
 using Nop.Services.Common;
 using Nop.Services.Customers;
 using Nop.Services.Logging;
 using Nop.Services.Orders;
 using Nop.Services.Plugins;
-using Nop.Services.Security;
 using Nop.Services.Stores;
 
 namespace MelveVo.Plugin.Payments.RedsysPayment.Services;
@@ -37,7 +35,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
         {
             // The order already exists.
 
-            await FinalizeOrderAsync(order, customer, attempt, false);
+            await ProcessSuccessAsync(order, customer, attempt, false);
 
             return order;
         }
@@ -61,7 +59,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
 
         try
         {
-            confirmedOrder = await PlaceOrderFromResultAsync(customer, pendingAttempt, result, warnings);
+            confirmedOrder = await ResolveOrderAsync(customer, warnings, pendingAttempt, result);
         }
         catch (Exception exc)
         {
@@ -88,7 +86,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
             {
                 await ProcessOrderAsync(order);
 
-                await FinalizeOrderAsync(order, customer, pendingAttempt, false);
+                await ProcessSuccessAsync(order, customer, pendingAttempt, false);
             }
             catch (Exception exc)
             {
@@ -98,7 +96,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
             return order;
         }
 
-        await ReportPaymentResultAsync(customer, pendingAttempt, result, warnings);
+        await RefundLateCompletedAuthorizationAsync(pendingAttempt, result, customer, warnings);
         return null;
     }
 

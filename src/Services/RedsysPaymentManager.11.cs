@@ -4,7 +4,6 @@ using System.Text;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.RedsysPayment.Domain;
 using MelveVo.Plugin.Payments.RedsysPayment.Domain.Api;
-using MelveVo.Plugin.Payments.RedsysPayment.Factories;
 using MelveVo.Plugin.Payments.RedsysPayment.Helpers;
 using Microsoft.AspNetCore.Http;
 using Nop.Core;
@@ -64,11 +63,11 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
  
         #region method Convert order amount + currency to <Redsys minor units, ISO numeric>------
  
-        private async Task<(long Minor, int Numeric)> ToRedsysAmountAsync(
-            RedsysOrderAttempt? attempt,
+        private async Task<(long Minor, int Numeric)> ComputeChargeAmountAsync(
             decimal orderAmount,
             Order order,
             RedsysPaymentSettings settings,
+            RedsysOrderAttempt? attempt,
             bool roundAsCharged = false)
         {
             var chargedCode = attempt != null
@@ -88,7 +87,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
  
         #region method Describe error code ----------------------------------------------------------
  
-        internal async Task<string> DescribeErrorCodeAsync(RedsysException exc)
+        internal async Task<string> GetFailureMessageAsync(RedsysException exc)
         {
             if (exc.Is(RedsysPayment.Domain.RedsysErrorCodes.SignatureInvalid))
             {
@@ -111,7 +110,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
  
         #region method Order attempt lookup ---------------------------------------------------------
  
-        private async Task<RedsysOrderAttempt> FindAttemptAsync(Order order)
+        private async Task<RedsysOrderAttempt> FindOrderAttemptAsync(Order order)
         {
             var orderNumber = order.AuthorizationTransactionId?.Trim();
             if (string.IsNullOrWhiteSpace(orderNumber))
@@ -152,7 +151,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
  
         #region method Pending payment by store -----------------------------------------------------
  
-        private async Task<RedsysPendingPayment> GetPendingPaymentAsync(Customer customer, int storeId)
+        private async Task<RedsysPendingPayment> FindPendingPaymentByStoreAsync(Customer customer, int storeId)
         {
             if (customer == null)
             {

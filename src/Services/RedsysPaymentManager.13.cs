@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.RedsysPayment.Domain;
 using MelveVo.Plugin.Payments.RedsysPayment.Domain.Api;
-using MelveVo.Plugin.Payments.RedsysPayment.Services.Management;
 using MelveVo.Plugin.Payments.RedsysPayment.Helpers;
 using MelveVo.Plugin.Payments.RedsysPayment.Infrastructure;
 using Nop.Core;
@@ -36,12 +35,12 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
 
             if (settings.RefundWhenOrderFails)
             {
-                var isRefund = attempt.TransactionType == RedsysTransactionTypes.Preauthorization;
+                var isRefund = attempt.TransactionType == RedsysTransactionType.Preauthorization;
 
-                var action = isRefund ? "Cancelación de preautorización" : "Confirmación de reembolso";
+                var action = isRefund ? RedsysTransactionType.Cancellation : RedsysTransactionType.Refund;
                 var expectedResponseCode = isRefund
-                    ? RedsysResponseCodes.PreauthorizationCanceled
-                    : RedsysResponseCodes.RefundCompleted;
+                    ? RedsysResponseCodes.CancellationAccepted
+                    : RedsysResponseCodes.OperationAccepted;
 
                 try
                 {
@@ -104,10 +103,10 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
 
         public async Task LogAsync(string message)
         {
-            if (!verboseLogging || zendatraLogger == null)
+            if (!verboseLogging || fnsLogger == null)
                 return;
 
-            await zendatraLogger.LogMessageAsync(message);
+            await fnsLogger.LogMessageAsync(message);
         }
 
         public async Task WarnMissingCurrencyAsync(string currencyCode)

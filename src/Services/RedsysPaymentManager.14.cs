@@ -11,7 +11,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services;
 
 public partial class RedsysPaymentManager : IRedsysPaymentManager
 {
-    public virtual async Task<RedsysPendingPayment> DeserializePendingPaymentAsync(string value, int customerId, int storeId)
+    public virtual async Task<RedsysPendingPayment> LoadPendingPaymentAsync(string value, int customerId, int storeId)
     {
         if (string.IsNullOrWhiteSpace(value))
             return new RedsysPendingPayment();
@@ -45,6 +45,6 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
         store ??= await storeContext.GetCurrentStoreAsync();
         context.store = store;
 
-        return await RunAttemptActionAsync(context.customer, context.attempt, context.CompleteOrderAsync);
+        return await ExecuteWithAttemptCultureAsync(context.attempt, context.customer, context.CreateOrderFromAttemptAsync);
     }
 }

@@ -19,7 +19,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
 {
     public partial class RedsysPaymentManager : IRedsysPaymentManager
     {
-        private async Task<RedsysProcessOutcome> ApplyResultToOrderAsync(RedsysResult result, Order order)
+        private async Task<RedsysProcessOutcome> ApplyResultToOrderAsync(Order order, RedsysResult result)
         {
             var outcome = new RedsysProcessOutcome
             {
@@ -150,10 +150,10 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
 
                         await SaveOrderNoteAsync(order, BuildResultSummary(result), false);
 
-                        await ProcessOrderAsync(order, await GetResultMessageAsync(result, orderRequest.Method));
+                        await ProcessOrderAsync(order, await GetPaymentMethodDisplayNameAsync(result, orderRequest.Method));
 
                         order = await orderService.GetOrderByIdAsync(order.Id);
-                        var note = await ApplyPaymentStateAsync(order, result, orderRequest, state);
+                        var note = await BuildIpnOrderNoteMessageAsync(result, orderRequest, state, order);
                         if (note != null)
                         {
                             await SaveOrderNoteAsync(order, note, true);
@@ -185,7 +185,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
                         outcome.Order = await orderService.GetOrderByIdAsync(order.Id);
                         return outcome;
 
-                    case RedsysPaymentState.Denied:
+                    case RedsysPaymentState.Failed:
                     case RedsysPaymentState.Canceled:
                         if (stateChanged)
                         {

@@ -1,5 +1,4 @@
 using MelveVo.Plugin.Payments.RedsysPayment.Domain;
-using MelveVo.Plugin.Payments.RedsysPayment.Factories;
 using MelveVo.Plugin.Payments.RedsysPayment.Helpers;
 using Nop.Core;
 using Nop.Core.Caching;
@@ -29,7 +28,8 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
         // no lock. The lock is released before the pending attempts are updated.
         using (takeLock ? await RedsysOrderLock.LockAsync(order.OrderGuid, 30000) : null)
         {
-            await ApplyOrderAttemptAsync(order, customer, attempt);
+            await RegisterOrderNumberAsync(order, attempt, customer);
+            await MarkOrderAsCreatedAfterPaymentAsync(order);
         }
 
         // Runs outside the lock and marks every attempt of this customer with the same order GUID,

@@ -4,6 +4,7 @@ using MelveVo.Plugin.Payments.RedsysPayment.Helpers;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Orders;
+using Nop.Data;
 
 namespace MelveVo.Plugin.Payments.RedsysPayment.Services;
 

@@ -51,7 +51,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
             InvalidateAttributeCache(customer.Id, "");
         }
 
-        private async Task EnsureOrderPaymentMethodPersistedAsync(Order order, string method)
+        private async Task ProcessOrderAsync(Order order, string method = null)
         {
             if (string.IsNullOrWhiteSpace(method))
                 return;
@@ -121,7 +121,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
             return (RedsysCurrencyHelper.RoundAmount(orderAmount, orderCurrency.CurrencyCode), orderCurrency.CurrencyCode.ToUpperInvariant());
         }
 
-        public async Task WithPendingAttemptsAsync(
+        public async Task UpdatePendingAttemptsAsync(
         Customer customer,
         Func<RedsysPendingAttempt, bool> predicate,
         Action<RedsysPendingAttempt> update)

@@ -11,12 +11,10 @@ using Nop.Core.Domain.Shipping;
 using Nop.Services.Common;
 using Nop.Services.Customers;
 using Nop.Services.Directory;
-using Nop.Services.Helpers;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
-using Nop.Web.Framework.Models.Extensions;
 
 namespace MelveVo.Plugin.Payments.RedsysPayment.Services;
 
@@ -71,7 +69,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
         var amountMinor = RedsysCurrencyHelper.ToMinor(amount, currencyCode);
         var orderNumber = RedsysOrderNumber.New();
         var transactionType = GetTransactionType(settings, method);
-        var language = await GetLanguageCodeAsync(order.CustomerLanguageId);
+        var language = await GetRedsysLanguageAsync(order.CustomerLanguageId);
 
         var form = BuildRedirectForm(settings, orderNumber, amountMinor, currencyNumeric, transactionType, method, language,
             BuildDescription(settings, order.CustomOrderNumber),
@@ -132,7 +130,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
         if (verboseLogging)
             await LogAsync($"{source}{result.OrderNumber}{signatureVersion}{RedsysApiClient.TruncateSignature(signature)}{Environment.NewLine}{result.Raw}");
 
-        var target = await FindPaymentTargetAsync(result);
+        var target = await GetResultPaymentTargetAsync(result);
         var storeId = target != null ? target.StoreId : (await storeContext.GetCurrentStoreAsync()).Id;
 
         var settings = await LoadSettingsAsync(storeId);

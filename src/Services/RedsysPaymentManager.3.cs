@@ -71,7 +71,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
                     return outcome;
                 }
 
-                await FinalizeOrderAsync(existing, customer, attempt, true);
+                await ProcessSuccessAsync(existing, customer, attempt, true);
                 return await ApplyResultToOrderAsync(existing, result);
             }
 
@@ -79,7 +79,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
             {
                 case RedsysPaymentState.Authorized:
                 case RedsysPaymentState.Paid:
-                    var (order, warnings) = await ProcessPaymentResultAsync(customer, attempt, result);
+                    var (order, warnings) = await PlaceRedsysOrderAsync(customer, attempt, result);
                     if (order == null)
                     {
                         outcome.Warnings = warnings;
@@ -96,7 +96,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
 
                 case RedsysPaymentState.Failed:
                 case RedsysPaymentState.Canceled:
-                    if (attempt.State == nameof(RedsysPaymentState.Pending))
+                    if (attempt.State == RedsysPendingAttemptState.Started)
                     {
                         await MarkPendingAttemptAsync(customer, attempt.OrderNumber, nameof(RedsysPaymentState.Failed), $"Redsys: {state} {result.Response}".Trim(), result.Response);
                     }

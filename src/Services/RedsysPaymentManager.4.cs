@@ -191,7 +191,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
                 CurrencyNumeric = currencyNumeric,
                 AmountMinor = RedsysCurrencyHelper.ToMinor(amount, currencyCode),
                 Rate = rate,
-                Fingerprint = await ComputeCartFingerprintAsync(cart, customer, store.Id, orderTotal.Value, currencyCode),
+                Fingerprint = await GetFingerprintAsync(customer, store.Id, cart, orderTotal.Value, currencyCode),
                 LanguageId = language?.Id ?? 0,
                 CurrencyId = workingCurrency?.Id ?? 0,
                 Language = RedsysLanguageHelper.Map(language?.LanguageCulture)

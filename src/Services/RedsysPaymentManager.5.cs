@@ -12,7 +12,6 @@ using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.Stores;
-using Nop.Services.Helpers;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
 
@@ -33,7 +32,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
             var transactionType = GetTransactionType(settings, method);
             var orderNumber = RedsysOrderNumber.New();
             var form = this.BuildRedirectForm(settings, orderNumber, quote.AmountMinor, quote.CurrencyNumeric, transactionType, method, quote.Language, this.BuildDescription(settings, orderNumber), RedsysMerchantData.BuildAfterPayment(store.Id, customer.CustomerGuid, quote.OrderGuid), returnUrl, cancelUrl);
-            var attempt = new RedsysPendingAttempt { OrderNumber = orderNumber, OrderGuid = quote.OrderGuid, StoreId = store.Id, CustomerId = customer.Id, CreatedOnUtc = DateTime.UtcNow, Fingerprint = quote.Fingerprint, OrderTotal = quote.OrderTotal, AmountMinor = quote.AmountMinor, Currency = quote.CurrencyCode, CurrencyNumeric = quote.CurrencyNumeric, Rate = quote.Rate, LanguageId = quote.LanguageId, CurrencyId = quote.CurrencyId, CustomerIp = webHelper.GetCurrentIpAddress(), Method = method, TransactionType = transactionType, State = RedsysAttemptState.Started };
+            var attempt = new RedsysPendingAttempt { OrderNumber = orderNumber, OrderGuid = quote.OrderGuid, StoreId = store.Id, CustomerId = customer.Id, CreatedOnUtc = DateTime.UtcNow, Fingerprint = quote.Fingerprint, OrderTotal = quote.OrderTotal, AmountMinor = quote.AmountMinor, Currency = quote.CurrencyCode, CurrencyNumeric = quote.CurrencyNumeric, Rate = quote.Rate, LanguageId = quote.LanguageId, CurrencyId = quote.CurrencyId, CustomerIp = webHelper.GetCurrentIpAddress(), Method = method, TransactionType = transactionType, State = RedsysPendingAttemptState.Started };
             await SavePendingAttemptAsync(customer, store.Id, attempt);
             if (verboseLogging) await this.LogAsync($"CART customerId={customer.Id} orderGuid={quote.OrderGuid} orderGuidReused={quote.OrderGuidReused} order={orderNumber} method={method} tt={transactionType} endpoint={form.ActionUrl}{Environment.NewLine}{form.Parameters}");
             return (form, attempt);
@@ -77,7 +76,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
                     amountMinor = attempt.AmountMinor;
                 }
 
-                var message = BuildOperationParameters(settings, orderNumber, amountMinor, currencyNumeric, RedsysTransactionType.Authorize);
+                var message = BuildOperationParameters(settings, orderNumber, amountMinor, currencyNumeric, RedsysTransactionType.Confirmation);
                 var answer = await apiClient.SendOperationAsync(settings, message);
 
                 if (verboseLogging)
@@ -85,7 +84,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
                     await this.LogAsync($"ORDER {order.Id} order={orderNumber} amount={RedsysCurrencyHelper.Format(amountMinor, currencyNumeric)} Ds_Response={answer.Response}");
                 }
 
-                if (!RedsysResponseCodes.Is(answer.Response, RedsysResponseCodes.Approved))
+                if (!RedsysResponseCodes.Is(answer.Response, RedsysResponseCodes.OperationAccepted))
                 {
                     result.AddError($"Redsys rejected the charge. Ds_Response={answer.Response} {answer.ResponseDescription}".TrimEnd());
                     return result;
@@ -122,12 +121,12 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
         {
             return new Dictionary<string, string>
             {
-                [RedsysParameterNames.Amount] = amountMinor.ToString(CultureInfo.InvariantCulture),
-                [RedsysParameterNames.MerchantOrder] = orderNumber,
-                [RedsysParameterNames.MerchantCode] = (settings.MerchantCode ?? string.Empty).Trim(),
-                [RedsysParameterNames.Currency] = currencyNumeric.ToString(CultureInfo.InvariantCulture),
-                [RedsysParameterNames.TransactionType] = transactionType,
-                [RedsysParameterNames.Terminal] = RedsysApiClient.NormalizeTerminal(settings.Terminal)
+                ["DS_MERCHANT_AMOUNT"] = amountMinor.ToString(CultureInfo.InvariantCulture),
+                ["DS_MERCHANT_ORDER"] = orderNumber,
+                ["DS_MERCHANT_MERCHANTCODE"] = (settings.MerchantCode ?? string.Empty).Trim(),
+                ["DS_MERCHANT_CURRENCY"] = currencyNumeric.ToString(CultureInfo.InvariantCulture),
+                ["DS_MERCHANT_TRANSACTIONTYPE"] = transactionType,
+                ["DS_MERCHANT_TERMINAL"] = RedsysApiClient.NormalizeTerminal(settings.Terminal)
             };
         }
     }

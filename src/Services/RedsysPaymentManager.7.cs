@@ -18,7 +18,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
     #region Testing the connection
 
     /// <inheritdoc />
-    public virtual async Task<IList<(string Type, string Message)>> TestConnectionAsync(RedsysPaymentSettings settings)
+    public virtual async Task<IList<(string Title, string Error)>> TestConnectionAsync(RedsysPaymentSettings settings)
     {
         var messages = new List<(string Type, string Message)>();
 
@@ -86,7 +86,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
 
         var query = await apiClient.QueryTransactionAsync(settings, orderNumber, settings.MerchantCode);
 
-        if (string.Equals(query.ErrorCode, RedsysResponseCodes.OperationNotFound, StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(query.ErrorCode, RedsysResponseCodes.QueryNotFound, StringComparison.OrdinalIgnoreCase))
         {
             messages.Add((NotifyType.Success,
                 await localizationService.GetResourceAsync("Plugins.Payments.RedsysPayment.TestConnection.QueryOk")));

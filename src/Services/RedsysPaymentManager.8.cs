@@ -3,14 +3,12 @@ using MelveVo.Plugin.Payments.RedsysPayment.Domain.Api;
 using MelveVo.Plugin.Payments.RedsysPayment.Helpers;
 using MelveVo.Plugin.Payments.RedsysPayment.Infrastructure.Cache;
 using Nop.Core.Caching;
-using Nop.Core.Domain.Authentication;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.Shipping;
-using Nop.Services.Authentication.External;
 using Nop.Services.Catalog;
 using Nop.Services.Common;
 using Nop.Services.Directory;
@@ -77,11 +75,11 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
             items: cart.Select(sci => new RedsysCartFingerprint.Item(
                 sci.ProductId, sci.AttributesXml, sci.Quantity, sci.CustomerEnteredPrice, sci.RentalStartDateUtc, sci.RentalEndDateUtc)),
             checkoutAttributesXml: checkoutAttrs,
-            shippingLine: shippingOption == null ? "" : shippingOption.Name + "|" + shippingOption.ShippingRateComputationMethodSystemName,
-            pickupLine: pickupPoint == null ? "" : pickupPoint.Id + "|" + pickupPoint.ProviderSystemName,
+            shippingKey: shippingOption == null ? "" : shippingOption.Name + "|" + shippingOption.ShippingRateComputationMethodSystemName,
+            pickupKey: pickupPoint == null ? "" : pickupPoint.Id + "|" + pickupPoint.ProviderSystemName,
             billingAddressId: customer.BillingAddressId,
             shippingAddressId: customer.ShippingAddressId,
-            discountsLine: discounts,
+            couponCodes: discounts,
             useRewardPoints: useRewards,
             orderTotal: orderTotal,
             currencyCode: currencyCode);

@@ -1,14 +1,10 @@
-using MelveVo.Plugin.Payments.RedsysPayment.Builders;
-using MelveVo.Plugin.Payments.RedsysPayment.Data;
 using MelveVo.Plugin.Payments.RedsysPayment.Domain;
 using MelveVo.Plugin.Payments.RedsysPayment.Domain.Api;
-using MelveVo.Plugin.Payments.RedsysPayment.Extensions;
 using MelveVo.Plugin.Payments.RedsysPayment.Helpers;
 using Nop.Core;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
-using Nop.Services.Attributes;
 using Nop.Services.Catalog;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
@@ -39,7 +35,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
                     string.Format(RedsysDefaults.CreateOrderLockKey, attempt.OrderGuid),
                     TimeSpan.FromSeconds(RedsysDefaults.CreateOrderLockSeconds),
                     async ()
-                        => placed = await CreateOrderAfterSuccessAsync(
+                        => placed = await ProcessPaymentPushNotificationAsync(
                             customer,
                             attempt,
                             result,
@@ -64,7 +60,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
             }
         }
 
-        await FinalizeOrderAsync(order, customer, attempt, true);
+        await ProcessSuccessAsync(order, customer, attempt, true);
         return (order, warnings);
     }
 }

@@ -1,6 +1,5 @@
 using MelveVo.Plugin.Payments.RedsysPayment.Helpers;
 using Nop.Core.Domain.Customers;
-using Nop.Core.Domain.Discounts;
 using Nop.Core.Domain.Orders;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
@@ -32,7 +31,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
                 return null;
             }
 
-            var fingerprint = await manager.ComputeCartFingerprintAsync(cart, customer, store.Id, orderTotal.Value, attempt.Currency);
+            var fingerprint = await manager.GetFingerprintAsync(customer, store.Id, cart, orderTotal.Value, attempt.Currency);
             var validated = !string.Equals(fingerprint, attempt.Fingerprint, StringComparison.Ordinal);
 
             var processRequest = new ProcessPaymentRequest
@@ -98,7 +97,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
                     await manager.orderService.UpdateOrderAsync(order);
                 }
 
-                await manager.FinalizeOrderAsync(order, customer, attempt, false);
+                await manager.ProcessSuccessAsync(order, customer, attempt, false);
 
                 var state = RedsysResponseCodes.Resolve(result, attempt.TransactionType);
                 await manager.SaveOrderNoteAsync(order,

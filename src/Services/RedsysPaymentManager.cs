@@ -18,7 +18,6 @@ using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.Shipping;
-using Nop.Core.Domain.Tax;
 using Nop.Core.Infrastructure;
 using Nop.Data;
 using Nop.Services.Catalog;
@@ -26,12 +25,10 @@ using Nop.Services.Common;
 using Nop.Services.Configuration;
 using Nop.Services.Customers;
 using Nop.Services.Directory;
-using Nop.Services.Helpers;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Orders;
 using Nop.Services.Stores;
-using Nop.Services.Tax;
 
 namespace MelveVo.Plugin.Payments.RedsysPayment.Services;
 
@@ -73,7 +70,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
     private readonly ShippingSettings shippingSettings;
     private readonly RedsysPaymentSettings redsysPaymentSettings;
     private readonly bool verboseLogging;
-    private readonly FNSLogger fnsLogger;
+    private readonly PluginLog fnsLogger;
 
     #endregion
 
@@ -108,7 +105,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
         OrderSettings orderSettings,
         ShippingSettings shippingSettings,
         RedsysPaymentSettings redsysPaymentSettings,
-        FNSLogger fnsLogger)
+        PluginLog fnsLogger)
     {
         this.apiClient = apiClient;
         this.genericAttributeRepository = genericAttributeRepository;
@@ -146,19 +143,6 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
 
 
     #region Utilities
-
-    private async Task LogAsync(string message)
-    {
-        if (verboseLogging)
-        {
-            await logger.InformationAsync(ProviderNamespacePrefix + message);
-        }
-    }
-
-    private async Task<string> GetResourceStringAsync(string key)
-    {
-        return await localizationService.GetResourceAsync(ProviderNamespacePrefix + key);
-    }
 
     private static string TruncateTrimmed(string value, int maxLength)
     {
@@ -233,7 +217,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
 
     private static string GetTransactionType(RedsysPaymentSettings settings, string method)
     {
-        return settings.TransactMode != RedsysTransactMode.Authorization || RedsysPayMethod.IsBizum(method)
+        return settings.TransactMode != TransactMode.AuthorizeAndCapture || RedsysPayMethod.IsBizum(method)
             ? "1"
             : "0";
     }
@@ -270,9 +254,9 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
         int currencyNumeric,
         string transactionType,
         string method,
-        string merchantData,
         string consumerLanguage,
-        string identifier,
+        string description,
+        string merchantData,
         string urlOk,
         string urlKo)
     {
@@ -311,7 +295,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
             ["DS_MERCHANT_CONSUMERLANGUAGE"] = consumerLanguage
         };
 
-        parameters["DS_MERCHANT_IDENTIFIER"] = identifier;
+        parameters["DS_MERCHANT_PRODUCTDESCRIPTION"] = description;
 
         if (RedsysPayMethod.IsBizum(method))
         {
@@ -453,7 +437,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
             : await GetResourceStringAsync("Route.Card");
     }
 
-    public virtual async Task<(decimal amount, Currency currency)> GetCurrencyAmountFromOrderAsync(
+    public virtual async Task<(decimal Amount, Currency Currency)> GetCurrencyAmountFromOrderAsync(
         decimal amount, Order order, bool supportMultiCurrency)
     {
         if (!supportMultiCurrency
@@ -469,7 +453,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
 
         if (!string.IsNullOrWhiteSpace(couldCustomerCurrency))
         {
-            return (amount / order.CurrencyRate, await currencyService.GetCurrencyByCodeAsync(couldCustomerCurrency));
+            return (amount * order.CurrencyRate, await currencyService.GetCurrencyByCodeAsync(couldCustomerCurrency));
         }
         
         var missingCustomerCurrency = await currencyService.GetCurrencyByIdAsync(currencySettings.PrimaryStoreCurrencyId);
@@ -477,14 +461,17 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
         return (amount, missingCustomerCurrency);
     }
 
-    private async Task<(decimal amount, string paymentCurrencyCode)> ConvertOrderAmountAsync(
-        decimal amount, Order order, RedsysPaymentSettings settings, string paymentCurrencyCode, bool roundAsCharged = false)
+    /// <summary>
+    /// The customer's currency of the order, when multi-currency is on and Redsys and the store both know it.
+    /// </summary>
+    private async Task<string> GetRedsysCustomerCurrencyCodeAsync(Order order, bool supportMultiCurrency)
     {
-        var (_, currency) = await GetCurrencyAmountFromOrderAsync(amount, order, settings.SupportMultiCurrency);
-        var code = (currency?.CurrencyCode ?? "").Trim().ToUpperInvariant();
-        var roundedAmount = await ConvertAmountAsync(amount, currency, code, roundAsCharged);
+        var code = (order.CustomerCurrencyCode ?? "").Trim().ToUpperInvariant();
 
-        return (roundedAmount, code);
+        return supportMultiCurrency && RedsysCurrencyHelper.TryGetNumeric(code, out _)
+            && await currencyService.GetCurrencyByCodeAsync(code) != null
+            ? code
+            : null;
     }
 
     private async Task<decimal> ConvertAmountAsync(decimal amount, Currency currency, string currencyCode, bool roundAsCharged)
@@ -568,23 +555,6 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
         }
 
         return result;
-    }
-
-    private async Task SaveOrderAttemptsAsync(Order order, IList<RedsysOrderAttempt> attempts)
-    {
-        await genericAttributeService.SaveAttributeAsync(
-            order,
-            RedsysDefaults.AttemptsAttribute,
-            JsonConvert.SerializeObject(attempts));
-
-        InvalidateAttributeCache(order.Id, RedsysDefaults.AttemptsAttribute);
-    }
-
-    private async Task SaveOrderNumberAsync(Order order, string orderNumber)
-    {
-        await genericAttributeService.SaveAttributeAsync(order, RedsysDefaults.SelectedMethodAttribute, orderNumber);
-
-        InvalidateAttributeCache(order.Id, RedsysDefaults.SelectedMethodAttribute);
     }
 
     #endregion
