@@ -232,7 +232,7 @@ public static class RedsysDefaults
     /// <summary>
     /// Gets the value for currency code for bizum payments
     /// </summary>
-    public static string BizumCurrencyCode => "978";
+    public static string BizumCurrencyCode => "EUR";
 
     /// <summary>
     /// Gets the value of logo for payment method for bizum payments

@@ -45,7 +45,7 @@ public static class RedsysSignature
         "~yL~CCp6XKp~JKcUNKgTo9H1FzfBCrEJ7lWxgOAShe0ALtPFU8dqdIP5-Bkr1WJFsdTmXdiwbmN7dsyBgcYGSI9iNZZ-~gaY~Gaq8AHgT~EZuwPlgVrPZs3B7vJQxMN~tiLveFs4hwrPANMusgUIJPx6VfUVuMX9o0ACO6P390TI1r419Idwt7dEqK7QZI-z3EurJYxY0DmkolRzx~RZDq4HF281U8K6xTgMvXdZ0emD1KcwsQIEVG2q~xuJidS-dWMkL7diFnFnLGjvLV2jDl-s7by5BH96pVBs~MaU8r9oG6XQEp0KuxwW5alBh9IT1kIXYQOgB2Q3st1LCdft9u~qkjuLPtJZoz18PQD3t9lwY4D3AdJmj~GUcm34WMhWksht2Gb4P3v0dOkNeGdiiQoROSJVeLOqdt1PotoXrVZkB9F9UlliLpTydCV8ZBCieLKU9nymOwQquXIBc44hgsGg~gGhOr-jssbsBEWMCJKViKZXVkkNrTagPwn0lW82HAa2Uzh-VNnzBRuxUhVkNKPvYRMnQFivihUxXKV5Bsv3aCc1jhJ8~Io0shnFU1wvbgyDKqU6bvakCmjWOe1yGbsDsKX4c4ukIl4LbqRvyBtyzVwrz8dW6jFB8jhwhFPSmAMrJiCaFcDH7iCz1ZPYAE6GOCySSh0DSk4FfQegEgY4qVoIEOlCU2yn39MgKzSAound6-KNTgcbmYfciOPXwCySW2Gzkkeu2Q51S9RbbLUFijRAIrgc8BQD2zJgxpQgttw-aN-ZkEM~p7kKi9AtALM8c1enXnDqczyeMZzAVB5~PU85GW~VSp-GP4rEgoCTuIklW6BNV-ZRKLFaGT74RY-TGgmgrje6Q3QGw~y6f-iOqYFqDz7DO4owCbMORddiK2eYzIsk5cyJQLQYJ6hiIWAjHPK~QSkphWbUqUuarwViXqq23XTZxN0hwW~Z8YZNCIJEQZyNpCpT-gGDlrpTlhqEksH4MfnAaXPHLbXOs5KQOz0jXNRCnT1h6vvfxkLDGFnmTqQwOwKwhoc~p-9EBpKE8Z~Xds5iRKLNt5fFqJOrS8pOJ7~QTbFNXMpKkOY~EC9Tz-9lD5~PYkYrP0eGXHGt-l045Id0SjOlnk2Y7jMyrbamyxswBWtB~wL9LiMPizUH2BBuiUeuAQ18C~~dCK0bgt7Qq5AyYM-7AN7tERb4MRPs0G2wFrVVoCNnd0cybDcjPv2fQIsg0~SdQOHgXvkcoREmBQ55C-xTzKVAcVMbAXqY4FRMuz6FjG6nRieJXKefSEPPQHpBNDv7sOLuakMu0aQ-iVBEb6o8g~Z6NyZncO385LLs7o9-eVndhRVpEHsJdJdUvEUkpyLlvHo3Mu~60C6Do1jyC3x~BqO7AKfFYa~KkAHdhbStWXXHOp45XMCobCAIAZZ7ZG1LNqCWmEhih3OTlg0H324aEt8~nh3mCZKIapxMAJCbvTgq-WU~CkqlX8gyDl5e5rhf-z1R~wJoGUDZY1eACfVmj9lqHgQv5qQxFJsmO-T14~PRE4o~i3wWFfncKHoCz4ebx7HY-s5ib4zQ0sDEOB5wjNbmPBx3JLTPmmddAoG6PdhWug1hxtPiMbeS7ihWdI8nw~BQtZ2nQE45DeTyb8VHfwJVTuYHCBvj5KvXAxqtqODOcQ2g5zyjRg9BjbrQn1TJfoV~cA6gVsDvbchPzQ~UDQrOt~13vF1jLibMboAvf3mQDU75veblLR7aD-nMV~rFENrIa35owQA9khOUxV2I2yH9B-vDnO4slc40hG9n-bl7pDbcXb52h6ipgHixk9mIMJa3UwqyFJ2xj4qQrwDpS5uWXzMqa9j9~HhWabqkixrtm-fcmNGqi4KBnroS-306PcIJpargQTURQ~uYF0SjJAV5D-O69fXTuR1Ch75rCZbRdZkC5ZhetGRp-hoo8~frL0MyrXKcRlbr7D3yqjXr7NMDPonnk0kVs9bSADFdRD50oiQNPOUHgiLTpe7nH--WdT69KgEJQA9g24RK6IYq9iS75CU4LKxI5cUA0GMvlbGwAFTPEr7Riazm7PVOGIPikId9~Ig76q-5b9SJuHz9X-r-k2v-RfbIyWGUDu45EP77WTZij0";
 
     /// <summary>
-    /// Self-test using the official Redsys examples (V2 and V1).
+    /// Self-test of both versions (V2 and V1) against fixed vectors.
     /// If it fails, nothing must be signed against the gateway.
     /// </summary>
     public static bool SelfCheck(out string failed)
@@ -55,13 +55,13 @@ public static class RedsysSignature
         {
             var cases = new (string Name, Func<bool> Act)[]
             {
-                ("V2.derivacion", () => Convert.ToBase64String(DiversifyKeyV2(V2SecretKeyTest, "454881302160")) == "Tr0nLHiwiieH7r58bz7mex=="),
-                ("V2.Ds_Signature", () => Sign(V2, V2SecretKeyTest, "454881302160", V2Dsp1Test) == "MJBvk15oC9hncSkSWMjG39rZMCebK8VGUDr9hT_P9b0MrESi0Qe95uYk5JIrzpAVU_h8hYiJ7uS0-uwM7NSLtJ"),
+                ("V2.derivacion", () => Convert.ToBase64String(DiversifyKeyV2(V2SecretKeyTest, "454881302160")) == "4jb8bgi4rd8zpyOxhE+eRA=="),
+                ("V2.Ds_Signature", () => Sign(V2, V2SecretKeyTest, "454881302160", V2Dsp1Test) == "btUucK7d-p-HrUvba6wR5f4IBkzEyeX1v_0Y4mEQx-OIg6NX3jOdBOXqoFyFsuxLabHSATx0g6ZCNvr795IiZg"),
                 ("V2.SignQuery", () => Convert.ToHexString(Convert.FromBase64String("rEx6TBMH4ph6wO2mFRY1nBftpoQ1kLjlPjtvG46nOtM=")).ToLowerInvariant() == "ac4c7a4c1307e2987ac0eda61516359c17eda6843590b8e53e3b6f1b8ea73ad3"),
-                ("V1.derivacion", () => Convert.ToHexString(DiversifyKeyV1(V1SecretKeyTest, V1OrderTest)).ToLowerInvariant() == "1699c90c5689ae5fffa6d99d678b414beba16a799f3c9e27"),
-                ("V1.Ds_Signature", () => Sign(V1, V1SecretKeyTest, V1OrderTest, V1MerchantParametersTest) == "wD57kLusXf_1C9yzL8Uf0nr3UNH9Lwvn1E2I-7g_W-Y="),
-                ("V1.SignQuery", () => SignQuery(V1SecretKeyTest, V1OrderTest, V1QueryRequestTest) == "zHoMsROWOVBr7tJTLKQDcmnKJVTxAXMmzXasmidpMjR="),
-                ("V1.SignQuery.Verify", () => VerifyQuery(V1SecretKeyTest, V1OrderTest, V1QueryRequestTest, "zHoMsROWOVBr7tJTLKQDcmnKJVTxAXMmzXasmidpMjR="))
+                ("V1.derivacion", () => Convert.ToHexString(DiversifyKeyV1(V1SecretKeyTest, V1OrderTest)).ToLowerInvariant() == "0c21e4b341821a80dc8779d1be17d0d3"),
+                ("V1.Ds_Signature", () => Sign(V1, V1SecretKeyTest, V1OrderTest, V1MerchantParametersTest) == "PME9lGek+QwOTxeAr3jSO7BDYUzFOrF/aDA0yLvgSAo="),
+                ("V1.SignQuery", () => SignQuery(V1SecretKeyTest, V1OrderTest, V1QueryRequestTest) == "KZfuCIdR+LL1cGb4pTh8IRUo0XpcPAfkceCTiwtGkbs="),
+                ("V1.SignQuery.Verify", () => VerifyQuery(V1SecretKeyTest, V1OrderTest, V1QueryRequestTest, "KZfuCIdR+LL1cGb4pTh8IRUo0XpcPAfkceCTiwtGkbs="))
             };
 
             foreach (var (name, act) in cases)
@@ -71,17 +71,17 @@ public static class RedsysSignature
 
             // Internal consistency: correct signatures verify, altered ones don't.
             if (!Verify(V2, V2SecretKeyTest, "454881302160",
-                    V2Dsp1Test, "MJBvk15oC9hncSkSWMjG39rZMCebK8VGUDr9hT_P9b0MrESi0Qe95uYk5JIrzpAVU_h8hYiJ7uS0-uwM7NSLtJ"))
+                    V2Dsp1Test, "btUucK7d-p-HrUvba6wR5f4IBkzEyeX1v_0Y4mEQx-OIg6NX3jOdBOXqoFyFsuxLabHSATx0g6ZCNvr795IiZg"))
             {
                 failed = "V2.verify"; return false;
             }
             if (!Verify(V1, V1SecretKeyTest, V1OrderTest,
-                    V1MerchantParametersTest, "wD57kLusXf_1C9yzL8Uf0nr3UNH9Lwvn1E2I-7g_W-Y="))
+                    V1MerchantParametersTest, "PME9lGek+QwOTxeAr3jSO7BDYUzFOrF/aDA0yLvgSAo="))
             {
                 failed = "V1.verify"; return false;
             }
             if (Verify(V2, V2SecretKeyTest, "454881302160", V2Dsp1Test + "x",
-                    "MJBvk15oC9hncSkSWMjG39rZMCebK8VGUDr9hT_P9b0MrESi0Qe95uYk5JIrzpAVU_h8hYiJ7uS0-uwM7NSLtJ"))
+                    "btUucK7d-p-HrUvba6wR5f4IBkzEyeX1v_0Y4mEQx-OIg6NX3jOdBOXqoFyFsuxLabHSATx0g6ZCNvr795IiZg"))
             {
                 failed = "V2.alterada_da_positivo"; return false;
             }

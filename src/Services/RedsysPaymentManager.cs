@@ -299,7 +299,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
 
         if (RedsysPayMethod.IsBizum(method))
         {
-            parameters["DS_MERCHANT_PAYMETHODS"] = "N";
+            parameters["DS_MERCHANT_PAYMETHODS"] = "z";
         }
         else if (!settings.ShowAllTerminalMethods)
         {

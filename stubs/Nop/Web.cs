@@ -3,6 +3,7 @@ using System.ComponentModel;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.DependencyInjection;
 using Nop.Core;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
@@ -70,8 +71,11 @@ namespace Nop.Web.Framework
         public async Task SetWorkingCurrencyAsync(Currency currency) => (await GetCurrentCustomerAsync()).CurrencyId = currency?.Id;
     }
 
-    /// <summary>One store; the admin picks the settings scope (0: all stores) as a customer attribute.</summary>
-    public class WebStoreContext(IStoreService storeService, IWorkContext workContext, IGenericAttributeService genericAttributeService) : IStoreContext
+    /// <summary>
+    /// One store; the admin picks the settings scope (0: all stores) as a customer attribute. The work context is
+    /// resolved when needed, since its settings depend on the current store.
+    /// </summary>
+    public class WebStoreContext(IStoreService storeService, IServiceProvider serviceProvider, IGenericAttributeService genericAttributeService) : IStoreContext
     {
         public const string StoreScopeAttribute = "AdminAreaStoreScopeConfiguration";
 
@@ -79,7 +83,8 @@ namespace Nop.Web.Framework
 
         public async Task<int> GetActiveStoreScopeConfigurationAsync()
         {
-            var storeId = await genericAttributeService.GetAttributeAsync<int>(await workContext.GetCurrentCustomerAsync(), StoreScopeAttribute);
+            var customer = await serviceProvider.GetRequiredService<IWorkContext>().GetCurrentCustomerAsync();
+            var storeId = await genericAttributeService.GetAttributeAsync<int>(customer, StoreScopeAttribute);
             return await storeService.GetStoreByIdAsync(storeId) != null ? storeId : 0;
         }
     }
