@@ -24,7 +24,7 @@ public static class InstallLocaleResources
         ["Redsys.Error.OrderEmptyCart"] = "The payment was received, but the shopping cart is empty, so the order could not be created.",
         ["Redsys.Error.OrderTotalCalc"] = "The payment was received, but the order total could not be calculated.",
         ["Redsys.Error.OrderMismatch"] = "The payment was received, but the order could not be created.",
-        ["Plugins.Payments.RedsysPayment.IPNHandler.ProcessNotification.Duplicated"] = "This payment has already been received.",
+        ["Plugins.Payments.RedsysPayment.IPNHandler.ProcessNotification.Duplicated"] = "This payment has already been received, but no order could be created from it. Please contact the shop if it has not been refunded.",
         ["Plugins.Payments.RedsysPayment.IPNHandler.ProcessNotification.DuplicatedRT"] = "This payment has already been received and is being processed.",
         ["Plugins.Payments.RedsysPayment.IPNHandler.ProcessNotification.ConfirmIssue1"] = "The payment was received, but the order could not be confirmed: {0}",
         ["Plugins.Payments.RedsysPayment.Warning.PendingFinalizeManual"] = "Your payment was received; the shop will finish your order.",

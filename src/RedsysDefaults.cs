@@ -154,9 +154,10 @@ public static class RedsysDefaults
     public static string CustomerAttributeNamespace => "Customer";
 
     /// <summary>
-    /// Gets the value for state of a pending attempt whose payment arrived and whose order is being finalized
+    /// Gets the value for state of a pending attempt that was paid but could not become an order, so that it is not
+    /// processed again
     /// </summary>
-    public static string PendingPaymentState => "PendingFinalize";
+    public static string PendingPaymentState => "OrderNotCreated";
 
     #endregion
 

@@ -78,6 +78,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
                     tracked =>
                     {
                         tracked.RedsysOrderStatus = RedsysOrderStatuses.Refunded;
+                        tracked.State = RedsysDefaults.PendingPaymentState;
                         tracked.Note = TruncateTrimmed(tracked.StatusWhenFinished == OrderStatus.Cancelled ? note : $"{tracked.Note} {note}", 1000);
                         tracked.TransactionId = string.Empty;
                         tracked.SentToNop = DateTime.UtcNow;

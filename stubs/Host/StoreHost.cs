@@ -44,14 +44,16 @@ public static class StoreHost
     /// <summary>
     /// Starts the Redsys replacement, then the store: one store, EUR and USD, English and Spanish, a registered
     /// customer with a billing address, two products in the customer's cart, and the plug-ins of Plugins/ installed.
+    /// Tests may replace services after the plug-ins registered theirs.
     /// </summary>
-    public static async Task<(WebApplication Store, WebApplication Redsys)> StartAsync(string storeUrl, string redsysUrl)
+    public static async Task<(WebApplication Store, WebApplication Redsys)> StartAsync(string storeUrl, string redsysUrl,
+        Action<IServiceCollection> configureServices = null)
     {
         var redsys = RedsysServer.Create(redsysUrl, new RedsysOptions());
         await redsys.StartAsync();
 
         var root = AppContext.BaseDirectory;
-        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = root });
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = root, ApplicationName = typeof(StoreHost).Assembly.GetName().Name });
         builder.WebHost.UseUrls(storeUrl);
         builder.Configuration["Redsys:Url"] = redsys.Urls.First();
         var services = builder.Services;
@@ -115,6 +117,7 @@ public static class StoreHost
             }
         }
 
+        configureServices?.Invoke(services);
         var app = builder.Build();
         EngineContext.Current = new EngineContext(app.Services);
         app.UseStaticFiles(new StaticFileOptions

@@ -16,6 +16,11 @@ internal static class PaymentPage
 
     public static void Map(WebApplication app)
     {
+        app.MapGet("/", () => Html(200, "Redsys payment", "<p>Paste the three fields of the store's payment form:</p>" +
+            "<form method=\"post\" action=\"/sis/realizarPago\">" +
+            string.Concat(new[] { "Ds_SignatureVersion", "Ds_MerchantParameters", "Ds_Signature" }
+                .Select(name => $"<p><label>{name} <input name=\"{name}\" size=\"80\"></label></p>")) +
+            "<button type=\"submit\">Send</button></form>"));
         app.MapPost("/sis/realizarPago", Start);
         app.MapPost("/sis/realizarPago/{token}", Finish);
     }

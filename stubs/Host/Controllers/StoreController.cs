@@ -35,6 +35,13 @@ public class StoreController(IWorkContext workContext, IStoreContext storeContex
         return RedirectToRoute("ShoppingCart");
     }
 
+    [HttpPost("/cart/clear")]
+    public async Task<IActionResult> ClearCart()
+    {
+        await shoppingCartService.ClearShoppingCartAsync(await workContext.GetCurrentCustomerAsync(), (await storeContext.GetCurrentStoreAsync()).Id);
+        return RedirectToRoute("ShoppingCart");
+    }
+
     [HttpPost("/currency/{currencyId:int}")]
     public async Task<IActionResult> SetCurrency(int currencyId)
     {
