@@ -14,7 +14,7 @@ public class PluginLog(RedsysPaymentSettings redsysPaymentSettings, INopFileProv
 
     private static readonly SemaphoreSlim FileGate = new(1, 1);
 
-    public string FilePath => fileProvider.MapPath(Folder + SystemName + "/Logs/debug.log");
+    private string FilePath => fileProvider.MapPath(Folder + SystemName + "/Logs/debug.log");
 
     public Task LogMessageAsync(string message) => WriteAsync("INFO", message);
 

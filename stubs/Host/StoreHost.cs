@@ -182,7 +182,7 @@ public static class StoreHost
         await settingService.SaveSettingAsync(new PaymentSettings());
         await settingService.SaveSettingAsync(new OrderSettings());
 
-        var address = new Address { FirstName = "Ana", LastName = "García", Email = CustomerEmail, Address1 = "Calle Mayor 1", City = "Madrid" };
+        var address = new Address { FirstName = "Ana", Email = CustomerEmail };
         await services.GetRequiredService<IRepository<Address>>().InsertAsync(address);
         var customer = new Customer { CustomerGuid = Guid.NewGuid(), Email = CustomerEmail, BillingAddressId = address.Id };
         await services.GetRequiredService<IRepository<Customer>>().InsertAsync(customer);

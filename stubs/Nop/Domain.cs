@@ -17,10 +17,7 @@ namespace Nop.Core.Domain.Common
     public class Address : BaseEntity
     {
         public string FirstName { get; set; }
-        public string LastName { get; set; }
         public string Email { get; set; }
-        public string Address1 { get; set; }
-        public string City { get; set; }
     }
 
     public class GenericAttribute : BaseEntity
@@ -115,14 +112,12 @@ namespace Nop.Core.Domain.Orders
     {
         Pending = 10,
         Processing = 20,
-        Complete = 30,
         Cancelled = 40
     }
 
     public enum ShoppingCartType
     {
-        ShoppingCart = 1,
-        Wishlist = 2
+        ShoppingCart = 1
     }
 
     public class Order : BaseEntity

@@ -324,15 +324,12 @@ namespace Nop.Services.Payments
     public enum PaymentMethodType
     {
         Standard = 10,
-        Redirection = 15,
-        Button = 20
+        Redirection = 15
     }
 
     public enum RecurringPaymentType
     {
-        NotSupported = 0,
-        Manual = 10,
-        Automatic = 20
+        NotSupported = 0
     }
 
     public abstract class PaymentResult
@@ -456,11 +453,8 @@ namespace Nop.Services.Plugins
     /// <summary>What plugin.json says of a plug-in, and whether it is installed.</summary>
     public class PluginDescriptor
     {
-        public string Group { get; set; }
         public string FriendlyName { get; set; }
         public string SystemName { get; set; }
-        public string Version { get; set; }
-        public string Author { get; set; }
         public string FileName { get; set; }
         public bool Installed { get; set; }
     }

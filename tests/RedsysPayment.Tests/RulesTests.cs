@@ -19,7 +19,7 @@ public class RulesTests
     [InlineData(RedsysResultSource.Query, "0", "0", "P", "0000", RedsysPaymentState.Pending)]
     [InlineData(RedsysResultSource.Query, "0", "0", "F", "0000", RedsysPaymentState.Paid)]
     [InlineData(RedsysResultSource.Query, "0", "0", null, "0000", RedsysPaymentState.Pending)]
-    public void ResultStateFollowsResponseTypeAndQueryState(RedsysResultSource source, string type, string expectedType, string state, string response, RedsysPaymentState expected)
+    public void ResultStateFollowsResponseTypeAndQueryState(RedsysResultSource source, string type, string expectedType, string? state, string response, RedsysPaymentState expected)
     {
         var result = new RedsysResult { Source = source, TransactionType = type, State = state };
         result.SetResponse(response);
