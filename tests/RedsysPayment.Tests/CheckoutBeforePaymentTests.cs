@@ -77,7 +77,7 @@ public class CheckoutBeforePaymentTests(StoreFixture store)
         var redirect = await shopper.ConfirmOrderAsync("bizum");
         var parameters = Parameters(Shopper.SignedFields(await shopper.GetStringAsync(redirect)));
         Assert.Equal("z", (string)parameters["DS_MERCHANT_PAYMETHODS"]);
-        Assert.Equal("3250", (string)parameters["DS_MERCHANT_AMOUNT"]);
+        Assert.Equal(("3250", "002"), ((string)parameters["DS_MERCHANT_AMOUNT"], (string)parameters["DS_MERCHANT_CONSUMERLANGUAGE"]));
     }
 
     [Fact]
