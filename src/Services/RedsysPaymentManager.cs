@@ -202,19 +202,6 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
         return SanitizeText(description, RedsysDefaults.DescriptionMaxLength);
     }
 
-    private async Task<string> GetLanguageCodeAsync(int languageId)
-    {
-        var key = cacheManager.PrepareKeyForShortTermCache(
-            new CacheKey(ProviderNamespacePrefix + "language-code-{0}"),
-            languageId);
-
-        return await cacheManager.GetAsync(key, async () =>
-        {
-            var language = await languageService.GetLanguageByIdAsync(languageId);
-            return (language?.LanguageCulture ?? "").Trim();
-        });
-    }
-
     private static string GetTransactionType(RedsysPaymentSettings settings, string method)
     {
         return settings.TransactMode != TransactMode.AuthorizeAndCapture || RedsysPayMethod.IsBizum(method)
