@@ -19,12 +19,8 @@ public class CheckoutAfterPaymentTests(StoreFixture store)
 {
     private static Guid OrderGuidOf(string returnUrl) => Guid.Parse(new Uri(returnUrl).AbsolutePath.Split('/').Last());
 
-    private async Task<IList<ShoppingCartItem>> CartAsync(Shopper shopper)
-    {
-        IList<ShoppingCartItem> cart = null;
-        await store.InScopeAsync(async provider => cart = await provider.GetRequiredService<IShoppingCartService>().GetShoppingCartAsync(shopper.Customer));
-        return cart;
-    }
+    private Task<IList<ShoppingCartItem>> CartAsync(Shopper shopper) =>
+        store.InScopeAsync(provider => provider.GetRequiredService<IShoppingCartService>().GetShoppingCartAsync(shopper.Customer));
 
     [Fact]
     public async Task PaymentStartedFromTheCartPlacesThePaidOrderWhenTheNotificationComes()

@@ -37,18 +37,14 @@ public class InstallAndConfigurationTests(StoreFixture store)
         });
     }
 
-    private async Task<(string Description, string Terminal, bool Active)> InstalledStateAsync()
-    {
-        (string, string, bool) state = default;
-        await store.InScopeAsync(async provider =>
+    private Task<(string Description, string Terminal, bool Active)> InstalledStateAsync() =>
+        store.InScopeAsync(async provider =>
         {
             var settingService = provider.GetRequiredService<ISettingService>();
-            state = (await provider.GetRequiredService<ILocalizationService>().GetResourceAsync(DescriptionKey),
+            return (await provider.GetRequiredService<ILocalizationService>().GetResourceAsync(DescriptionKey),
                 (await settingService.LoadSettingAsync<RedsysPaymentSettings>()).Terminal,
                 (await settingService.LoadSettingAsync<PaymentSettings>()).ActivePaymentMethodSystemNames.Contains(PluginLog.SystemName));
         });
-        return state;
-    }
 
     [Fact]
     public async Task ConfigurePageSavesTheSettingsAndTestsTheConnection()
@@ -90,17 +86,13 @@ public class InstallAndConfigurationTests(StoreFixture store)
         }
     }
 
-    private async Task<(string Store, string AllStores)> DescriptionsAsync()
-    {
-        (string, string) descriptions = default;
-        await store.InScopeAsync(async provider =>
+    private Task<(string Store, string AllStores)> DescriptionsAsync() =>
+        store.InScopeAsync(async provider =>
         {
             var settingService = provider.GetRequiredService<ISettingService>();
-            descriptions = ((await settingService.LoadSettingAsync<RedsysPaymentSettings>(1)).Description,
+            return ((await settingService.LoadSettingAsync<RedsysPaymentSettings>(1)).Description,
                 (await settingService.LoadSettingAsync<RedsysPaymentSettings>()).Description);
         });
-        return descriptions;
-    }
 
     [Fact]
     public async Task LicenceStatusComesFromTheSerialNumber_ExpiredLicenceBlocksCheckout()

@@ -44,19 +44,18 @@ public sealed class StoreFixture : IAsyncLifetime
 
     public Task InScopeAsync(Func<IServiceProvider, Task> action) => StoreHost.InScopeAsync(App, action);
 
-    public async Task<Order> OrderAsync(Guid orderGuid)
+    public async Task<T> InScopeAsync<T>(Func<IServiceProvider, Task<T>> action)
     {
-        Order order = null;
-        await InScopeAsync(async provider => order = await provider.GetRequiredService<IOrderService>().GetOrderByGuidAsync(orderGuid));
-        return order;
+        T result = default;
+        await StoreHost.InScopeAsync(App, async provider => result = await action(provider));
+        return result;
     }
 
-    public async Task<IList<OrderNote>> NotesAsync(Order order)
-    {
-        IList<OrderNote> notes = null;
-        await InScopeAsync(async provider => notes = await provider.GetRequiredService<IOrderService>().GetOrderNotesByOrderIdAsync(order.Id));
-        return notes;
-    }
+    public Task<Order> OrderAsync(Guid orderGuid) =>
+        InScopeAsync(provider => provider.GetRequiredService<IOrderService>().GetOrderByGuidAsync(orderGuid));
+
+    public Task<IList<OrderNote>> NotesAsync(Order order) =>
+        InScopeAsync(provider => provider.GetRequiredService<IOrderService>().GetOrderNotesByOrderIdAsync(order.Id));
 
     /// <summary>
     /// A newly registered customer (with a billing address unless told otherwise), logged in, with both products in the cart.
