@@ -190,7 +190,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
                         if (stateChanged)
                         {
                             var customerNote = $"Redsys notification {result.OrderNumber} {(state == RedsysPaymentState.Canceled ? "was cancelled by the customer" : "was not completed")}, Redsys response {result.Response} {result.ResponseDescription}".TrimEnd() + ".";
-                            if (order.PaymentStatus == PaymentStatus.Pending)
+                            if (IsSettledPaymentStatus(order.PaymentStatus))
                                 customerNote += " The order keeps the previous successful payment.";
                             await SaveOrderNoteAsync(order, customerNote, false);
                         }

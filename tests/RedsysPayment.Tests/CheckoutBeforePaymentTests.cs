@@ -136,6 +136,7 @@ public class CheckoutBeforePaymentTests(StoreFixture store)
         await shopper.Client.GetAsync(returnUrl);
         Assert.Contains("The payment was declined by the bank.", await shopper.GetStringAsync($"/orderdetails/{order.Id}"));
         Assert.Equal(PaymentStatus.Pending, (await store.OrderAsync(order.OrderGuid)).PaymentStatus);
+        Assert.DoesNotContain(await store.NotesAsync(order), n => n.Note.Contains("previous successful payment"));
     }
 
     [Fact]
