@@ -55,7 +55,6 @@ public static class StoreHost
         var root = AppContext.BaseDirectory;
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = root, ApplicationName = typeof(StoreHost).Assembly.GetName().Name });
         builder.WebHost.UseUrls(storeUrl);
-        builder.Configuration["Redsys:Url"] = redsys.Urls.First();
         var services = builder.Services;
         var mvc = services.AddControllersWithViews().AddJsonOptions(options => options.JsonSerializerOptions.PropertyNamingPolicy = null);
         services.AddHttpContextAccessor();

@@ -55,7 +55,7 @@ internal static class StatusQuery
             ("Ds_Order", order), ("Ds_TransactionType", operation.TransactionType),
             ("Ds_Date", time.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)), ("Ds_Hour", time.ToString("HH:mm:ss", CultureInfo.InvariantCulture)),
             ("Ds_Amount", operation.Amount.ToString(CultureInfo.InvariantCulture)), ("Ds_Currency", operation.Currency),
-            ("Ds_SecurePayment", "1"), ("Ds_State", "F"), ("Ds_Response", operation.Response), ("Ds_AuthorisationCode", operation.AuthorisationCode),
+            ("Ds_SecurePayment", "1"), ("Ds_State", RedsysDefaults.QueryStateConfirmed), ("Ds_Response", operation.Response), ("Ds_AuthorisationCode", operation.AuthorisationCode),
         }.Select(e => $"<{e.Name}>{SecurityElement.Escape(e.Value)}</{e.Name}>")) + "</Response></Message></Version>";
         return Answer($"<Messages>{answer}<Signature>{RedsysSignature.SignQuery(options.SecretKey, order, answer)}</Signature></Messages>");
     }

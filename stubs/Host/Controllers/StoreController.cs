@@ -117,7 +117,7 @@ public class StoreController(IWorkContext workContext, IStoreContext storeContex
     public async Task<IActionResult> Confirm()
     {
         ViewBag.Total = (await orderTotalCalculationService.GetShoppingCartTotalAsync(await GetCartAsync())).shoppingCartTotal;
-        return View();
+        return View("Confirm");
     }
 
     [HttpPost("/checkout/confirm")]
@@ -133,8 +133,7 @@ public class StoreController(IWorkContext workContext, IStoreContext storeContex
         if (!result.Success)
         {
             ViewBag.Warnings = result.Errors;
-            ViewBag.Total = (await orderTotalCalculationService.GetShoppingCartTotalAsync(await GetCartAsync())).shoppingCartTotal;
-            return View("Confirm");
+            return await Confirm();
         }
 
         await orderProcessingService.SetProcessPaymentRequestAsync(null);
