@@ -42,7 +42,7 @@ public static class RedsysDefaults
     /// <summary>
     /// Gets the value for user agent
     /// </summary>
-    public static string UserAgent => $"MelveVo-{decimal.One.ToString("0.0", CultureInfo.InvariantCulture)}Plugins/redsyspayment/Content/icon.gif";
+    public static string UserAgent => $"MelveVo-{decimal.One.ToString("0.0", CultureInfo.InvariantCulture)}";
 
     /// <summary>
     /// Gets the value for request timeout in seconds
@@ -327,7 +327,7 @@ public static class RedsysDefaults
     /// <summary>
     /// Gets the value for gateway default language
     /// </summary>
-    public static string DefaultLanguage => "es";
+    public static string DefaultLanguage => Language_Spanish;
 
     #endregion
 }

@@ -32,6 +32,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
 
             var notes = new List<string>();
             string note = null;
+            var refunded = false;
 
             if (settings.RefundWhenOrderFails)
             {
@@ -49,6 +50,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
                         throw new RedsysException(response.Response, response.ResponseDescription);
 
                     note = "Reembolso automático completado, Ds_Response " + response.Response;
+                    refunded = true;
 
                     logBuilder.AppendLine($"{(isRefund ? "Cancelación de preautorización" : "Reembolso total")} completado (Ds_Response {response.Response}).");
 
@@ -77,10 +79,13 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
                     a => a.OrderNumber == attempt.OrderNumber,
                     tracked =>
                     {
-                        tracked.RedsysOrderStatus = RedsysOrderStatuses.Refunded;
+                        if (refunded)
+                        {
+                            tracked.RedsysOrderStatus = RedsysOrderStatuses.Refunded;
+                            tracked.TransactionId = string.Empty;
+                        }
                         tracked.State = RedsysDefaults.PendingPaymentState;
                         tracked.Note = TruncateTrimmed(tracked.StatusWhenFinished == OrderStatus.Cancelled ? note : $"{tracked.Note} {note}", 1000);
-                        tracked.TransactionId = string.Empty;
                         tracked.SentToNop = DateTime.UtcNow;
                     });
             }

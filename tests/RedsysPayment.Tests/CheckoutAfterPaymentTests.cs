@@ -89,11 +89,13 @@ public class CheckoutAfterPaymentTests(StoreFixture store)
         }
     }
 
-    [Fact]
-    public async Task PaidCheckoutWhoseOrderCannotBeCreatedIsRefundedOnce_CustomerIsTold()
+    [Theory]
+    [InlineData("true", RedsysOrderStatuses.Refunded, "Reembolso automático completado, Ds_Response 0900")]
+    [InlineData("false", null, "The payment was received, but the shopping cart is empty, so the order could not be created.")]
+    public async Task PaidCheckoutWhoseOrderCannotBeCreatedIsRefundedOnceWhenSet_CustomerIsTold(string refundWhenOrderFails, string? status, string note)
     {
         var shopper = await store.NewShopperAsync();
-        await shopper.ConfigureAsync(("CreateOrderModeId", "2"), ("RefundWhenOrderFails", "true"));
+        await shopper.ConfigureAsync(("CreateOrderModeId", "2"), ("RefundWhenOrderFails", refundWhenOrderFails));
         var start = await shopper.StartPaymentAsync();
         await shopper.PostAsync("/cart/clear");
 
@@ -105,7 +107,7 @@ public class CheckoutAfterPaymentTests(StoreFixture store)
         await store.InScopeAsync(async provider =>
         {
             var attempt = (await provider.GetRequiredService<IRedsysPaymentManager>().GetPendingAttemptsAsync(shopper.Customer, OrderGuidOf(returnUrl))).Single();
-            Assert.Equal((RedsysOrderStatuses.Refunded, "Reembolso automático completado, Ds_Response 0900"), (attempt.RedsysOrderStatus, attempt.Note));
+            Assert.Equal((status, note), (attempt.RedsysOrderStatus, attempt.Note));
         });
     }
 

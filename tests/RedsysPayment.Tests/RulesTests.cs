@@ -66,6 +66,7 @@ public class RulesTests
     [InlineData("no-NO", "578")]
     [InlineData("nl-NL", "006")]
     [InlineData("en_US", "002")]
+    [InlineData("de-DE", "001")]
     public void LanguageCulturesMapToRedsysLanguageCodes(string culture, string expected) =>
         Assert.Equal(expected, RedsysLanguageHelper.Map(culture));
 
