@@ -1,6 +1,6 @@
 using Microsoft.AspNetCore.Html;
 
-namespace MelveVo.Plugin.Payments.RedsysPayment.Extentions;
+namespace MelveVo.Plugin.Payments.RedsysPayment.Extensions;
 
 public static class StringExtensions
 {
