@@ -11,7 +11,7 @@ public static class RedsysResources
 /// <summary>
 /// Resource keys of the automatic refund messages.
 /// </summary>
-public static class L
+public static class AutomaticRefundResources
 {
     public const string ReembolsoCompletado = "Plugins.Payments.RedsysPayment.AutomaticRefund.Completed";
 

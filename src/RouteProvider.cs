@@ -11,8 +11,8 @@ namespace MelveVo.Plugin.Payments.RedsysPayment
 
         public void RegisterRoutes(IEndpointRouteBuilder endpointRouteBuilder)
         {
-            var language_pattern = GetLanguageRoutePattern();
-            language_pattern += "/";
+            var languagePattern = GetLanguageRoutePattern();
+            languagePattern += "/";
             
             endpointRouteBuilder.MapControllerRoute(
                 RedsysDefaults.NotificationRoute,
@@ -21,22 +21,22 @@ namespace MelveVo.Plugin.Payments.RedsysPayment
 
             endpointRouteBuilder.MapControllerRoute(
                 RedsysDefaults.RedirectHandlerRoute,
-                language_pattern + RedsysDefaults.RedirectHandlerUrl,
+                languagePattern + RedsysDefaults.RedirectHandlerUrl,
                 new { controller = "RedsysPayment", action = "RedirectHandler" });
 
             endpointRouteBuilder.MapControllerRoute(
                 RedsysDefaults.StartPaymentRoute,
-                language_pattern + RedsysDefaults.StartPaymentUrl,
+                languagePattern + RedsysDefaults.StartPaymentUrl,
                 new { controller = "RedsysPayment", action = "StartPayment" });
 
             endpointRouteBuilder.MapControllerRoute(
                 RedsysDefaults.ReturnHandlerRoute,
-                language_pattern + RedsysDefaults.ReturnHandlerUrl,
+                languagePattern + RedsysDefaults.ReturnHandlerUrl,
                 new { controller = "RedsysPayment", action = "ReturnHandler" });
 
             endpointRouteBuilder.MapControllerRoute(
                 RedsysDefaults.CancelHandlerRoute,
-                language_pattern + RedsysDefaults.CancelHandlerUrl,
+                languagePattern + RedsysDefaults.CancelHandlerUrl,
                 new { controller = "RedsysPayment", action = "CancelHandler" });
         }
 

@@ -123,10 +123,10 @@ public class RedsysPaymentViewComponent(IRedsysPaymentManager redsysPaymentManag
                 var cartWarnings = await _redsysManager
                     .GetCartWarningsAsync(cart, customer, store);
 
-                foreach (var w in cartWarnings)
+                foreach (var warning in cartWarnings)
                 {
-                    var encoded = WebUtility.HtmlEncode(w);
-                    if (!model.Warnings.Contains(w) && !model.Warnings.Contains(encoded))
+                    var encoded = WebUtility.HtmlEncode(warning);
+                    if (!model.Warnings.Contains(warning) && !model.Warnings.Contains(encoded))
                     {
                         model.Warnings.Add(encoded);
                     }

@@ -43,19 +43,19 @@ public class RedsysMerchantData
             return null;
         }
 
-        var avanteN = "N";
+        var guidFormat = "N";
 
         if (parts[0] == "AVANTE" &&
             parts.Length == 3 &&
-            Guid.TryParseExact(parts[2], avanteN, out var orderAvante))
+            Guid.TryParseExact(parts[2], guidFormat, out var orderAvante))
         {
             return new RedsysMerchantData { AfterPayment = false, StoreId = storeId, OrderGuid = orderAvante };
         }
 
         if (parts[0] == "POST" &&
             parts.Length == 4 &&
-            Guid.TryParseExact(parts[2], avanteN, out var customerGuid) &&
-            Guid.TryParseExact(parts[3], avanteN, out var orderPost))
+            Guid.TryParseExact(parts[2], guidFormat, out var customerGuid) &&
+            Guid.TryParseExact(parts[3], guidFormat, out var orderPost))
         {
             return new RedsysMerchantData
             {

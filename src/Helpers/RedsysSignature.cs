@@ -34,7 +34,7 @@ public static class RedsysSignature
 
     // -- TEST vectors for V2. ------------------------------
     private const string V2SecretKeyTest = "sq8UypJNOcKpF464TFvrqK9wxU012iC4";
-    private const string V2Dsp1Test = "eyJEU19NRVJDSEFOVF9BTU9VTlQiOiI5OTkiLCJEU19NRVJDSEFOVF9PUkRFUiI6IjEyMzQ1Njc4OTAiLCJEU19NRVJDSEFOVF9NRVJDSEFOVENPREUiOiI5OTkwMDg4ODEiLCJEU19NRVJDSEFOVF9DVVJSRU5DWSI6Ijk3OCIsIkRTX01FUkNIQU5UX1RSQU5TQUNUSU9OVFlQRSI6IjAiLCJEU19NRVJDSEFOVF9URVJNSU5BTCI6IjEiLCJEU19NRVJDSEFOVF9NRVJDSEFOVFVSTCI6Imh0dHA6XC9cL3d3dy5wcnVlYmEuY29tXC91cmxOb3RpZmljYWNpb24ucGhwIiwiRFNfTUVSQ0hBTlRfVVJMT0siOiJodHRwOlwvXC93d3cucHJ1ZWJhLmNvbVwvdXJsT0sucGhwIiwiRFNfTUVSQ0hBTlRfVVJMS08iOiJodHRwOlwvXC93d3cucHJ1ZWJhLmNvbVwvdXJsS08ucGhwIn0";
+    private const string V2MerchantParametersTest = "eyJEU19NRVJDSEFOVF9BTU9VTlQiOiI5OTkiLCJEU19NRVJDSEFOVF9PUkRFUiI6IjEyMzQ1Njc4OTAiLCJEU19NRVJDSEFOVF9NRVJDSEFOVENPREUiOiI5OTkwMDg4ODEiLCJEU19NRVJDSEFOVF9DVVJSRU5DWSI6Ijk3OCIsIkRTX01FUkNIQU5UX1RSQU5TQUNUSU9OVFlQRSI6IjAiLCJEU19NRVJDSEFOVF9URVJNSU5BTCI6IjEiLCJEU19NRVJDSEFOVF9NRVJDSEFOVFVSTCI6Imh0dHA6XC9cL3d3dy5wcnVlYmEuY29tXC91cmxOb3RpZmljYWNpb24ucGhwIiwiRFNfTUVSQ0hBTlRfVVJMT0siOiJodHRwOlwvXC93d3cucHJ1ZWJhLmNvbVwvdXJsT0sucGhwIiwiRFNfTUVSQ0hBTlRfVVJMS08iOiJodHRwOlwvXC93d3cucHJ1ZWJhLmNvbVwvdXJsS08ucGhwIn0";
 
     // -- TEST vectors for V1 (Apertura Web Service/SOAP). ---------------
     private const string V1QueryRequestTest = "<Version Ds_Version=\"0.0\"><Message><Transaction><Ds_MerchantCode>999008881</Ds_MerchantCode><Ds_Terminal>1</Ds_Terminal><Ds_Order>8578o3CqqlS8</Ds_Order><Ds_TransactionType>0</Ds_TransactionType></Transaction></Message></Version>";
@@ -56,7 +56,7 @@ public static class RedsysSignature
             var cases = new (string Name, Func<bool> Act)[]
             {
                 ("V2.derivacion", () => Convert.ToBase64String(DiversifyKeyV2(V2SecretKeyTest, "454881302160")) == "4jb8bgi4rd8zpyOxhE+eRA=="),
-                ("V2.Ds_Signature", () => Sign(V2, V2SecretKeyTest, "454881302160", V2Dsp1Test) == "btUucK7d-p-HrUvba6wR5f4IBkzEyeX1v_0Y4mEQx-OIg6NX3jOdBOXqoFyFsuxLabHSATx0g6ZCNvr795IiZg"),
+                ("V2.Ds_Signature", () => Sign(V2, V2SecretKeyTest, "454881302160", V2MerchantParametersTest) == "btUucK7d-p-HrUvba6wR5f4IBkzEyeX1v_0Y4mEQx-OIg6NX3jOdBOXqoFyFsuxLabHSATx0g6ZCNvr795IiZg"),
                 ("V2.SignQuery", () => Convert.ToHexString(Convert.FromBase64String("rEx6TBMH4ph6wO2mFRY1nBftpoQ1kLjlPjtvG46nOtM=")).ToLowerInvariant() == "ac4c7a4c1307e2987ac0eda61516359c17eda6843590b8e53e3b6f1b8ea73ad3"),
                 ("V1.derivacion", () => Convert.ToHexString(DiversifyKeyV1(V1SecretKeyTest, V1OrderTest)).ToLowerInvariant() == "0c21e4b341821a80dc8779d1be17d0d3"),
                 ("V1.Ds_Signature", () => Sign(V1, V1SecretKeyTest, V1OrderTest, V1MerchantParametersTest) == "PME9lGek+QwOTxeAr3jSO7BDYUzFOrF/aDA0yLvgSAo="),
@@ -71,7 +71,7 @@ public static class RedsysSignature
 
             // Internal consistency: correct signatures verify, altered ones don't.
             if (!Verify(V2, V2SecretKeyTest, "454881302160",
-                    V2Dsp1Test, "btUucK7d-p-HrUvba6wR5f4IBkzEyeX1v_0Y4mEQx-OIg6NX3jOdBOXqoFyFsuxLabHSATx0g6ZCNvr795IiZg"))
+                    V2MerchantParametersTest, "btUucK7d-p-HrUvba6wR5f4IBkzEyeX1v_0Y4mEQx-OIg6NX3jOdBOXqoFyFsuxLabHSATx0g6ZCNvr795IiZg"))
             {
                 failed = "V2.verify"; return false;
             }
@@ -80,7 +80,7 @@ public static class RedsysSignature
             {
                 failed = "V1.verify"; return false;
             }
-            if (Verify(V2, V2SecretKeyTest, "454881302160", V2Dsp1Test + "x",
+            if (Verify(V2, V2SecretKeyTest, "454881302160", V2MerchantParametersTest + "x",
                     "btUucK7d-p-HrUvba6wR5f4IBkzEyeX1v_0Y4mEQx-OIg6NX3jOdBOXqoFyFsuxLabHSATx0g6ZCNvr795IiZg"))
             {
                 failed = "V2.alterada_da_positivo"; return false;
@@ -185,24 +185,24 @@ public static class RedsysSignature
     /// </summary>
     public static string Sign(string version, string secretKey, string orderNumber, string data)
     {
-        var v = NormalizeVersion(version);
-        if (v is null)
+        var normalizedVersion = NormalizeVersion(version);
+        if (normalizedVersion is null)
             throw new RedsysException("Unknown_SignatureVersion",
                 $"Versión de firma desconocida '{version}'. Use {V2} o {V1}.");
 
         try
         {
-            if (v == V2)
+            if (normalizedVersion == V2)
             {
                 // clave' = AES-CBC( ASCII(first16(secret)), IV 16×0, ASCII(order), PKCS7 ).
                 // The Base64 text of the derived key, taken as ASCII bytes, is the HMAC key.
-                var kp = DiversifyKeyV2(secretKey, orderNumber);
-                using var hmac512 = new HMACSHA512(Encoding.ASCII.GetBytes(Convert.ToBase64String(kp)));
+                var derivedKeyV2 = DiversifyKeyV2(secretKey, orderNumber);
+                using var hmac512 = new HMACSHA512(Encoding.ASCII.GetBytes(Convert.ToBase64String(derivedKeyV2)));
                 return Base64UrlEncode(hmac512.ComputeHash(Encoding.ASCII.GetBytes(data ?? "")));
             }
 
-            var k = DiversifyKeyV1(secretKey, orderNumber);
-            using var hmac256 = new HMACSHA256(k);
+            var derivedKeyV1 = DiversifyKeyV1(secretKey, orderNumber);
+            using var hmac256 = new HMACSHA256(derivedKeyV1);
             return Convert.ToBase64String(hmac256.ComputeHash(Encoding.ASCII.GetBytes(data ?? "")));
         }
         catch (CryptographicException ex)
@@ -247,8 +247,8 @@ public static class RedsysSignature
     {
         try
         {
-            var k = DiversifyKeyV1(secretKey, orderNumber);
-            using var hmac = new HMACSHA256(k);
+            var derivedKey = DiversifyKeyV1(secretKey, orderNumber);
+            using var hmac = new HMACSHA256(derivedKey);
             return Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(versionXml ?? "")));
         }
         catch (CryptographicException ex)

@@ -21,11 +21,11 @@ public class ResolveViewPathHelper
     {
         var currentThemeName = await EngineContext.Current.Resolve<IThemeContext>().GetWorkingThemeNameAsync();
 
-        var localizationService = EngineContext.Current.Resolve<IStaticCacheManager>();
-        var cacheKey = localizationService.PrepareKeyForDefaultCache(
+        var staticCacheManager = EngineContext.Current.Resolve<IStaticCacheManager>();
+        var cacheKey = staticCacheManager.PrepareKeyForDefaultCache(
             ModelCacheEventConsumer.THEMES_PATH_CacheKey, currentThemeName, file);
 
-        return await localizationService.GetAsync(cacheKey, () =>
+        return await staticCacheManager.GetAsync(cacheKey, () =>
         {
             var fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
             var path = "/Plugins/" + PluginLog.SystemName + "/Themes/" + currentThemeName + "/Views/" + file;

@@ -53,7 +53,7 @@ public interface IRedsysPaymentManager
     Task<CapturePaymentResult> CaptureAsync(CapturePaymentRequest capturePaymentRequest);
     Task<RefundPaymentResult> RefundAsync(RefundPaymentRequest refundPaymentRequest);
     Task<VoidPaymentResult> VoidAsync(VoidPaymentRequest voidPaymentRequest);
-    Task<IList<(string Title, string Error)>> TestConnectionAsync(RedsysPaymentSettings settings);
+    Task<IList<(string Type, string Message)>> TestConnectionAsync(RedsysPaymentSettings settings);
     /// <summary>
     /// With the defaults, the note is neither marked as an error nor shown to the customer.
     /// </summary>

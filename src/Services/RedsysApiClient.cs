@@ -54,13 +54,13 @@ public class RedsysApiClient(HttpClient httpClient) : IRedsysApiClient
     {
         try
         {
-            var version = "<Version Ds_Version=\"0.0\"><Message><Transaction>" +
+            var versionXml = "<Version Ds_Version=\"0.0\"><Message><Transaction>" +
                           $"<Ds_MerchantCode>{SecurityElement.Escape((settings.MerchantCode ?? "").Trim())}</Ds_MerchantCode>" +
                           $"<Ds_Terminal>{SecurityElement.Escape(NormalizeTerminal(settings.Terminal))}</Ds_Terminal>" +
                           $"<Ds_Order>{SecurityElement.Escape(orderNumber)}</Ds_Order>" +
                           $"<Ds_TransactionType>{SecurityElement.Escape(transactionType)}</Ds_TransactionType>" +
                           "</Transaction></Message></Version>";
-            var messages = $"<Messages>{version}<Signature>{RedsysSignature.SignQuery(settings.SecretKey, orderNumber, version)}</Signature>" +
+            var messages = $"<Messages>{versionXml}<Signature>{RedsysSignature.SignQuery(settings.SecretKey, orderNumber, versionXml)}</Signature>" +
                            $"<SignatureVersion>{RedsysSignature.V1}</SignatureVersion></Messages>";
             XNamespace soap = "http://schemas.xmlsoap.org/soap/envelope/";
             XNamespace ws = "http://webservice.sis.sermepa.es";

@@ -53,16 +53,16 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
                     return outcome;
                 }
 
-                var orders = await GetOrderAttemptsAsync(order);
-                var orderRequest = orders.FirstOrDefault(x => string.Equals(x.OrderNumber, result.OrderNumber, StringComparison.Ordinal));
-                if (orderRequest == null)
+                var attempts = await GetOrderAttemptsAsync(order);
+                var attempt = attempts.FirstOrDefault(x => string.Equals(x.OrderNumber, result.OrderNumber, StringComparison.Ordinal));
+                if (attempt == null)
                 {
                     await logger.WarningAsync($"Redsys notification {result.OrderNumber} has no stored attempt on order {order.Id}.");
                     outcome.NotFound = true;
                     return outcome;
                 }
 
-                var state = RedsysResponseCodes.Resolve(result, orderRequest.TransactionType);
+                var state = RedsysResponseCodes.Resolve(result, attempt.TransactionType);
                 outcome.State = state;
 
                 if (state == RedsysPaymentState.Unknown)
@@ -70,33 +70,33 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
                     if (verboseLogging)
                         await LogAsync($"NOP-Redsys OrderDebug notification order={order.Id}, orderNumber={result.OrderNumber}, transaction={result.TransactionType}, response={result.Response}.");
 
-                    outcome.State = IsSettledPaymentStatus(order.PaymentStatus) ? RedsysPaymentState.Paid : ParsePaymentState(orderRequest.State);
+                    outcome.State = IsSettledPaymentStatus(order.PaymentStatus) ? RedsysPaymentState.Paid : ParsePaymentState(attempt.State);
                     return outcome;
                 }
 
-                if (!MatchesAmountAndCurrency(result, orderRequest.AmountMinor, orderRequest.CurrencyNumeric))
+                if (!MatchesAmountAndCurrency(result, attempt.AmountMinor, attempt.CurrencyNumeric))
                 {
-                    if (!string.Equals(orderRequest.State, "AmountMismatch", StringComparison.Ordinal))
+                    if (!string.Equals(attempt.State, "AmountMismatch", StringComparison.Ordinal))
                     {
-                        orderRequest.State = "AmountMismatch";
-                        orderRequest.Response = result.Response;
-                        await SaveOrderAttemptsAsync(order, orders);
+                        attempt.State = "AmountMismatch";
+                        attempt.Response = result.Response;
+                        await SaveOrderAttemptsAsync(order, attempts);
 
-                        await SaveOrderNoteAsync(order, $"Redsys notification {result.OrderNumber}: amount {RedsysCurrencyHelper.Format(result.AmountMinor, result.CurrencyNumeric)}, Redsys response {result.Response}, does not match the expected amount {RedsysCurrencyHelper.Format(orderRequest.AmountMinor, orderRequest.CurrencyNumeric)}. The payment has not been applied.", true);
+                        await SaveOrderNoteAsync(order, $"Redsys notification {result.OrderNumber}: amount {RedsysCurrencyHelper.Format(result.AmountMinor, result.CurrencyNumeric)}, Redsys response {result.Response}, does not match the expected amount {RedsysCurrencyHelper.Format(attempt.AmountMinor, attempt.CurrencyNumeric)}. The payment has not been applied.", true);
                     }
 
                     outcome.State = RedsysPaymentState.Unknown;
                     return outcome;
                 }
 
-                var knownState = ParsePaymentState(orderRequest.State);
-                var notificationOkAfterDenied = knownState == RedsysPaymentState.Paid
+                var knownState = ParsePaymentState(attempt.State);
+                var alreadyPaidOrAuthorized = knownState == RedsysPaymentState.Paid
                     || knownState == RedsysPaymentState.Authorized;
-                var stateChanged = !string.Equals(orderRequest.State, state.ToString(), StringComparison.Ordinal)
-                    || !string.Equals(orderRequest.Response ?? string.Empty, result.Response ?? string.Empty, StringComparison.Ordinal);
+                var stateChanged = !string.Equals(attempt.State, state.ToString(), StringComparison.Ordinal)
+                    || !string.Equals(attempt.Response ?? string.Empty, result.Response ?? string.Empty, StringComparison.Ordinal);
 
                 // Never downgrade payment evidence already recorded for this attempt.
-                if (notificationOkAfterDenied && state != RedsysPaymentState.Paid && state != RedsysPaymentState.Authorized)
+                if (alreadyPaidOrAuthorized && state != RedsysPaymentState.Paid && state != RedsysPaymentState.Authorized)
                 {
                     state = knownState;
                     outcome.State = knownState;
@@ -104,9 +104,9 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
                 }
                 else if (stateChanged && state != RedsysPaymentState.Pending)
                 {
-                    orderRequest.State = state.ToString();
-                    orderRequest.Response = result.Response;
-                    await SaveOrderAttemptsAsync(order, orders);
+                    attempt.State = state.ToString();
+                    attempt.Response = result.Response;
+                    await SaveOrderAttemptsAsync(order, attempts);
                 }
 
                 if (verboseLogging)
@@ -150,10 +150,10 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
 
                         await SaveOrderNoteAsync(order, BuildResultSummary(result), false);
 
-                        await ProcessOrderAsync(order, await GetPaymentMethodDisplayNameAsync(result, orderRequest.Method));
+                        await EnsureOrderPaymentMethodPersistedAsync(order, await GetPaymentMethodDisplayNameAsync(result, attempt.Method));
 
                         order = await orderService.GetOrderByIdAsync(order.Id);
-                        var note = await BuildIpnOrderNoteMessageAsync(result, orderRequest, state, order);
+                        var note = await BuildIpnOrderNoteMessageAsync(result, attempt, state, order);
                         if (note != null)
                         {
                             await SaveOrderNoteAsync(order, note, true);

@@ -43,7 +43,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
             if (customer == null || orderGuid == Guid.Empty)
                 return new List<RedsysPendingAttempt>();
 
-            return (await ListCustomerPendingPaymentsAsync(customer)).SelectMany(r => r.Item2.Attempts).Where(a => a.OrderGuid == orderGuid).OrderByDescending(a => a.CreatedOnUtc).ToList();
+            return (await ListCustomerPendingPaymentsAsync(customer)).SelectMany(r => r.PendingPayment.Attempts).Where(a => a.OrderGuid == orderGuid).OrderByDescending(a => a.CreatedOnUtc).ToList();
         }
 
         public virtual async System.Threading.Tasks.Task MarkPendingAttemptAsync(Customer customer, string orderNumber, string state, string note = null, string response = null)
@@ -68,9 +68,9 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
             try
             {
                 var attempt = await FindOrderAttemptAsync(order);
-                var currency = await ComputeChargeAmountAsync(order.OrderTotal, order, settings, attempt, true);
-                var amountMinor = currency.Item1;
-                var currencyNumeric = currency.Item2;
+                var amounts = await ComputeChargeAmountAsync(order.OrderTotal, order, settings, attempt, true);
+                var amountMinor = amounts.Minor;
+                var currencyNumeric = amounts.Numeric;
                 if (attempt != null && attempt.AmountMinor > 0 && amountMinor > attempt.AmountMinor)
                 {
                     amountMinor = attempt.AmountMinor;

@@ -94,10 +94,10 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
 
             if (!await orderProcessingService.ValidateMinOrderTotalAmountAsync(cart))
             {
-                var minOrderSubtotalAmount = await currencyService.ConvertFromPrimaryStoreCurrencyAsync(
+                var minOrderTotalAmount = await currencyService.ConvertFromPrimaryStoreCurrencyAsync(
                     orderSettings.MinOrderTotalAmount, workingCurrency);
                 warnings.Add(string.Format(await localizationService.GetResourceAsync("開店予約の受付状況について。まだ誰も予約がされておりません。もし新規の予約ですと間に合わなくなりますので予約がいらっしゃっているか確認していただけますでしょうか。"),
-                    await priceFormatter.FormatPriceAsync(minOrderSubtotalAmount, true, false)));
+                    await priceFormatter.FormatPriceAsync(minOrderTotalAmount, true, false)));
             }
 
             var billingAddress = await customerService.GetCustomerBillingAddressAsync(customer);

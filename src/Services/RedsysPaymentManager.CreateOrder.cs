@@ -32,7 +32,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
             }
 
             var fingerprint = await manager.GetFingerprintAsync(customer, store.Id, cart, orderTotal.Value, attempt.Currency);
-            var validated = !string.Equals(fingerprint, attempt.Fingerprint, StringComparison.Ordinal);
+            var cartChanged = !string.Equals(fingerprint, attempt.Fingerprint, StringComparison.Ordinal);
 
             var processRequest = new ProcessPaymentRequest
             {
@@ -78,7 +78,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
 
             try
             {
-                await manager.ProcessOrderAsync(order);
+                await manager.EnsureOrderPaymentMethodPersistedAsync(order);
             }
             catch (Exception exception)
             {
@@ -105,7 +105,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
                     $"({RedsysCurrencyHelper.Format(attempt.AmountMinor, attempt.CurrencyNumeric)}, {attempt.Method}, {attempt.TransactionType}, {attempt.CreatedOnUtc:yyyy-MM-dd HH:mm:ss 'UTC'})",
                     false, false);
 
-                if (validated || Math.Abs(order.OrderTotal - attempt.OrderTotal) >= 0.005m)
+                if (cartChanged || Math.Abs(order.OrderTotal - attempt.OrderTotal) >= 0.005m)
                 {
                     await manager.SaveOrderNoteAsync(order,
                         $"Redsys payment {attempt.OrderNumber} charged {RedsysCurrencyHelper.Format(attempt.AmountMinor, attempt.CurrencyNumeric)}; expected total {FormatAmount(attempt.OrderTotal)}, order total {FormatAmount(order.OrderTotal)}. The cart or its totals differ from the paid attempt, please review the order.",
@@ -114,7 +114,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
 
                 if (manager.verboseLogging)
                 {
-                    await manager.LogAsync($"RedsysReconciler (checkout): order #{order.Id} ({order.CustomOrderNumber}) guid {attempt.OrderGuid} number {attempt.OrderNumber} created, total {order.OrderTotal} vs gateway total {attempt.OrderTotal}, validated flag {validated}, customer #{customer.Id}, store #{store.Id}");
+                    await manager.LogAsync($"RedsysReconciler (checkout): order #{order.Id} ({order.CustomOrderNumber}) guid {attempt.OrderGuid} number {attempt.OrderNumber} created, total {order.OrderTotal} vs gateway total {attempt.OrderTotal}, cartChanged flag {cartChanged}, customer #{customer.Id}, store #{store.Id}");
                 }
             }
             catch (Exception exception)

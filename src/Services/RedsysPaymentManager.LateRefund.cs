@@ -22,10 +22,10 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
         public async Task RefundLateCompletedAuthorizationAsync(RedsysPendingAttempt attempt, RedsysResult result, Customer customer, IList<string> warnings)
         {
             var settings = await LoadSettingsAsync(attempt.StoreId);
-            var amount = RedsysCurrencyHelper.Format(attempt.AmountMinor, attempt.CurrencyNumeric);
+            var formattedAmount = RedsysCurrencyHelper.Format(attempt.AmountMinor, attempt.CurrencyNumeric);
 
             var logBuilder = new StringBuilder();
-            logBuilder.AppendLine($"Auditoría: la orden {attempt.OrderNumber} llegó como guardada pero su consulta confirmó un pago {amount} (Ds_Response={result.Response}, tipo {attempt.TransactionType}, cliente {customer.Id}, guid {attempt.OrderGuid}, tienda {attempt.StoreId}).");
+            logBuilder.AppendLine($"Auditoría: la orden {attempt.OrderNumber} llegó como guardada pero su consulta confirmó un pago {formattedAmount} (Ds_Response={result.Response}, tipo {attempt.TransactionType}, cliente {customer.Id}, guid {attempt.OrderGuid}, tienda {attempt.StoreId}).");
 
             foreach (var warning in warnings)
                 logBuilder.AppendLine($"Motivo del reembolso: {warning}");
@@ -36,10 +36,10 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
 
             if (settings.RefundWhenOrderFails)
             {
-                var isRefund = attempt.TransactionType == RedsysTransactionType.Preauthorization;
+                var isPreauthorization = attempt.TransactionType == RedsysTransactionType.Preauthorization;
 
-                var action = isRefund ? RedsysTransactionType.Cancellation : RedsysTransactionType.Refund;
-                var expectedResponseCode = isRefund
+                var action = isPreauthorization ? RedsysTransactionType.Cancellation : RedsysTransactionType.Refund;
+                var expectedResponseCode = isPreauthorization
                     ? RedsysResponseCodes.CancellationAccepted
                     : RedsysResponseCodes.OperationAccepted;
 
@@ -52,22 +52,22 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
                     note = "Reembolso automático completado, Ds_Response " + response.Response;
                     refunded = true;
 
-                    logBuilder.AppendLine($"{(isRefund ? "Cancelación de preautorización" : "Reembolso total")} completado (Ds_Response {response.Response}).");
+                    logBuilder.AppendLine($"{(isPreauthorization ? "Cancelación de preautorización" : "Reembolso total")} completado (Ds_Response {response.Response}).");
 
-                    notes.Add(await GetResourceStringAsync(L.ReembolsoCompletado));
+                    notes.Add(await GetResourceStringAsync(AutomaticRefundResources.ReembolsoCompletado));
                 }
                 catch (Exception ex)
                 {
-                    logBuilder.AppendLine($"{(isRefund ? "La cancelación de la preautorización" : "El reembolso total")} falló: {ex.Message}");
+                    logBuilder.AppendLine($"{(isPreauthorization ? "La cancelación de la preautorización" : "El reembolso total")} falló: {ex.Message}");
 
-                    notes.Add(await GetResourceStringAsync(L.ReembolsoError));
+                    notes.Add(await GetResourceStringAsync(AutomaticRefundResources.ReembolsoError));
                 }
             }
             else
             {
                 logBuilder.AppendLine("No se envía ningún reembolso al marcar la orden como guardada.");
 
-                notes.Add(await GetResourceStringAsync(L.ReembolsoError));
+                notes.Add(await GetResourceStringAsync(AutomaticRefundResources.ReembolsoError));
             }
 
             if (note == null)
@@ -117,7 +117,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
 
         public async Task WarnMissingCurrencyAsync(string currencyCode)
         {
-            if (string.IsNullOrWhiteSpace(currencyCode) || !processingOrders.TryAdd(currencyCode.Trim(), true))
+            if (string.IsNullOrWhiteSpace(currencyCode) || !warnedCurrencyCodes.TryAdd(currencyCode.Trim(), true))
                 return;
 
             await logger.WarningAsync($"Redsys: la moneda {currencyCode} no está instalada correctamente; el pago se rechazó antes de enviarlo a Redsys.");

@@ -55,34 +55,34 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
         var orderNumberKey = RedsysDefaults.OrderNumberAttribute;
         var quoted = "\"" + orderNumber + "\"";
 
-        var orderHash = await genericAttributeRepository.Table
+        var orderAttribute = await genericAttributeRepository.Table
             .Where(a => a.KeyGroup == orderKeyGroup
                         && a.Key == orderNumberKey
                         && a.Value == orderNumber)
             .FirstOrDefaultAsync();
 
-        if (orderHash == null)
+        if (orderAttribute == null)
         {
             var attemptsKey = RedsysDefaults.AttemptsAttribute;
 
-            orderHash = await genericAttributeRepository.Table
+            orderAttribute = await genericAttributeRepository.Table
                 .Where(a => a.KeyGroup == orderKeyGroup
                             && a.Key == attemptsKey
                             && a.Value.Contains(quoted))
                 .FirstOrDefaultAsync();
         }
 
-        if (orderHash != null)
+        if (orderAttribute != null)
         {
-            var orderByHash = await orderService.GetOrderByIdAsync(orderHash.EntityId);
-            if (orderByHash is { Deleted: false })
+            var foundOrder = await orderService.GetOrderByIdAsync(orderAttribute.EntityId);
+            if (foundOrder is { Deleted: false })
             {
-                var attempts = await GetOrderAttemptsAsync(orderByHash);
+                var attempts = await GetOrderAttemptsAsync(foundOrder);
                 if (attempts.Any(a => string.Equals(a.OrderNumber?.Trim(), orderNumber, StringComparison.Ordinal)))
                     return new RedsysPaymentTarget
                     {
-                        StoreId = orderByHash.StoreId,
-                        Order = orderByHash
+                        StoreId = foundOrder.StoreId,
+                        Order = foundOrder
                     };
             }
         }
@@ -90,26 +90,26 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
         var customerKeyGroup = nameof(Customer);
         var pendingKey = RedsysDefaults.PendingPaymentAttribute;
 
-        var pendingHash = await genericAttributeRepository.Table
+        var pendingAttribute = await genericAttributeRepository.Table
             .Where(a => a.KeyGroup == customerKeyGroup
                         && a.Key == pendingKey
                         && a.Value.Contains(quoted))
             .FirstOrDefaultAsync();
 
-        if (pendingHash != null)
+        if (pendingAttribute != null)
         {
-            var customerByHash = await customerService.GetCustomerByIdAsync(pendingHash.EntityId);
-            var pendingByHash = customerByHash != null
-                ? await FindPendingAttemptAsync(customerByHash, orderNumber)
+            var foundCustomer = await customerService.GetCustomerByIdAsync(pendingAttribute.EntityId);
+            var foundAttempt = foundCustomer != null
+                ? await FindPendingAttemptAsync(foundCustomer, orderNumber)
                 : null;
 
-            if (pendingByHash != null)
+            if (foundAttempt != null)
                 return new RedsysPaymentTarget
                 {
                     AfterPayment = true,
-                    StoreId = pendingByHash.StoreId,
-                    Customer = customerByHash,
-                    PendingAttempt = pendingByHash
+                    StoreId = foundAttempt.StoreId,
+                    Customer = foundCustomer,
+                    PendingAttempt = foundAttempt
                 };
         }
 

@@ -84,7 +84,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
 
             try
             {
-                await ProcessOrderAsync(order);
+                await EnsureOrderPaymentMethodPersistedAsync(order);
 
                 await ProcessSuccessAsync(order, customer, pendingAttempt, false);
             }
@@ -117,7 +117,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
 
         foreach (var pending in await ListCustomerPendingPaymentsAsync(customer))
         {
-            if (pending.Item2.Attempts.FirstOrDefault(a => a.OrderNumber == orderNumber) is RedsysPendingAttempt attempt)
+            if (pending.PendingPayment.Attempts.FirstOrDefault(a => a.OrderNumber == orderNumber) is RedsysPendingAttempt attempt)
                 return attempt;
         }
 
@@ -129,9 +129,9 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
     /// </summary>
     /// <param name="customer">Customer.</param>
     /// <returns>A task that represents the asynchronous operation <see cref="Task{IList}"/></returns>
-    protected virtual async Task<IList<(int, RedsysPendingPayment)>> ListCustomerPendingPaymentsAsync(Customer? customer)
+    protected virtual async Task<IList<(int StoreId, RedsysPendingPayment PendingPayment)>> ListCustomerPendingPaymentsAsync(Customer? customer)
     {
-        var result = new List<(int, RedsysPendingPayment)>();
+        var result = new List<(int StoreId, RedsysPendingPayment PendingPayment)>();
 
         if (customer is not null)
         {

@@ -41,10 +41,10 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
         var success = false;
         try
         {
-            var data = await FindOrderAttemptAsync(order);
-            var amounts = await ComputeChargeAmountAsync(refundPaymentRequest.AmountToRefund, order, settings, data, !refundPaymentRequest.IsPartialRefund);
-            var amountMinor = amounts.Item1;
-            var currencyNumeric = amounts.Item2;
+            var attempt = await FindOrderAttemptAsync(order);
+            var amounts = await ComputeChargeAmountAsync(refundPaymentRequest.AmountToRefund, order, settings, attempt, !refundPaymentRequest.IsPartialRefund);
+            var amountMinor = amounts.Minor;
+            var currencyNumeric = amounts.Numeric;
             if (amountMinor <= 0)
             {
                 result.AddError(StringDecoder.DecodeString("", 60048));
@@ -116,19 +116,19 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
 
         try
         {
-            var data = await FindOrderAttemptAsync(order);
+            var attempt = await FindOrderAttemptAsync(order);
             long amountMinor;
             int currencyNumeric;
-            if (data != null && data.AmountMinor > 0 && data.CurrencyNumeric > 0)
+            if (attempt != null && attempt.AmountMinor > 0 && attempt.CurrencyNumeric > 0)
             {
-                amountMinor = data.AmountMinor;
-                currencyNumeric = data.CurrencyNumeric;
+                amountMinor = attempt.AmountMinor;
+                currencyNumeric = attempt.CurrencyNumeric;
             }
             else
             {
-                var fallback = await ComputeChargeAmountAsync(order.OrderTotal, order, settings, data, true);
-                amountMinor = fallback.Item1;
-                currencyNumeric = fallback.Item2;
+                var fallback = await ComputeChargeAmountAsync(order.OrderTotal, order, settings, attempt, true);
+                amountMinor = fallback.Minor;
+                currencyNumeric = fallback.Numeric;
             }
 
             var parameters = BuildOperationParameters(settings, orderNumber, amountMinor, currencyNumeric, StringDecoder.DecodeString("", 58623));

@@ -51,7 +51,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
             InvalidateAttributeCache(customer.Id, "");
         }
 
-        private async Task ProcessOrderAsync(Order order, string method = null)
+        private async Task EnsureOrderPaymentMethodPersistedAsync(Order order, string method = null)
         {
             if (string.IsNullOrWhiteSpace(method))
                 return;

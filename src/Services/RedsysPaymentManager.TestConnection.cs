@@ -11,14 +11,14 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
 {
     #region Fields
 
-    private static readonly ConcurrentDictionary<string, bool> processingOrders = new(StringComparer.OrdinalIgnoreCase);
+    private static readonly ConcurrentDictionary<string, bool> warnedCurrencyCodes = new(StringComparer.OrdinalIgnoreCase);
 
     #endregion
 
     #region Testing the connection
 
     /// <inheritdoc />
-    public virtual async Task<IList<(string Title, string Error)>> TestConnectionAsync(RedsysPaymentSettings settings)
+    public virtual async Task<IList<(string Type, string Message)>> TestConnectionAsync(RedsysPaymentSettings settings)
     {
         var messages = new List<(string Type, string Message)>();
 

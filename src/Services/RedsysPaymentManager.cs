@@ -436,16 +436,16 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
             return (amount, primaryCurrency);
         }
 
-        var couldCustomerCurrency = await GetRedsysCustomerCurrencyCodeAsync(order, supportMultiCurrency);
+        var customerCurrencyCode = await GetRedsysCustomerCurrencyCodeAsync(order, supportMultiCurrency);
 
-        if (!string.IsNullOrWhiteSpace(couldCustomerCurrency))
+        if (!string.IsNullOrWhiteSpace(customerCurrencyCode))
         {
-            return (amount * order.CurrencyRate, await currencyService.GetCurrencyByCodeAsync(couldCustomerCurrency));
+            return (amount * order.CurrencyRate, await currencyService.GetCurrencyByCodeAsync(customerCurrencyCode));
         }
         
-        var missingCustomerCurrency = await currencyService.GetCurrencyByIdAsync(currencySettings.PrimaryStoreCurrencyId);
+        var primaryStoreCurrency = await currencyService.GetCurrencyByIdAsync(currencySettings.PrimaryStoreCurrencyId);
 
-        return (amount, missingCustomerCurrency);
+        return (amount, primaryStoreCurrency);
     }
 
     /// <summary>

@@ -29,8 +29,8 @@ internal static class PaymentPage
     {
         var form = request.HasFormContentType ? await request.ReadFormAsync() : FormCollection.Empty;
         var version = (string)form["Ds_SignatureVersion"];
-        var error = RedsysServer.Check(options, version, form["Ds_MerchantParameters"], form["Ds_Signature"], out var p);
-        string Get(string key) => RedsysServer.Get(p, key);
+        var error = RedsysServer.Check(options, version, form["Ds_MerchantParameters"], form["Ds_Signature"], out var parameters);
+        string Get(string key) => RedsysServer.Get(parameters, key);
         if (error == null && Get("DS_MERCHANT_TRANSACTIONTYPE") is not ("0" or "1"))
             error = RedsysDefaults.ErrorResponseModeInvalid;
         var amount = 0L;
@@ -41,7 +41,7 @@ internal static class PaymentPage
             return Html(400, "Redsys error", $"<p>The payment request was refused.</p><p>Error code: <strong>{error}</strong></p>");
 
         var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
-        ledger.Pending[token] = new PendingPayment(RedsysSignature.NormalizeVersion(version), p, amount);
+        ledger.Pending[token] = new PendingPayment(RedsysSignature.NormalizeVersion(version), parameters, amount);
 
         string Row(string label, string value) => $"<tr><th>{label}</th><td>{WebUtility.HtmlEncode(value)}</td></tr>";
         return Html(200, "Redsys payment", "<table>" + Row("Merchant", Get("DS_MERCHANT_MERCHANTCODE")) +

@@ -28,17 +28,17 @@ internal static class RestOperations
         }
 
         var version = RedsysSignature.NormalizeVersion(message?.SignatureVersion);
-        var error = RedsysServer.Check(options, version, message?.MerchantParameters, message?.Signature, out var p);
+        var error = RedsysServer.Check(options, version, message?.MerchantParameters, message?.Signature, out var parameters);
         if (error != null)
             return Error(error);
-        var order = RedsysServer.Get(p, "DS_MERCHANT_ORDER");
-        var type = RedsysServer.Get(p, "DS_MERCHANT_TRANSACTIONTYPE");
+        var order = RedsysServer.Get(parameters, "DS_MERCHANT_ORDER");
+        var type = RedsysServer.Get(parameters, "DS_MERCHANT_TRANSACTIONTYPE");
         if (type is not ("2" or "3" or "9"))
             return Error(RedsysDefaults.ErrorResponseModeInvalid);
-        if (!long.TryParse(RedsysServer.Get(p, "DS_MERCHANT_AMOUNT"), NumberStyles.None, CultureInfo.InvariantCulture, out var amount))
+        if (!long.TryParse(RedsysServer.Get(parameters, "DS_MERCHANT_AMOUNT"), NumberStyles.None, CultureInfo.InvariantCulture, out var amount))
             return Error(RedsysDefaults.ErrorXmlStructure);
 
-        var (operation, errorCode) = ledger.Use(order, operations => Apply(operations, type, amount, RedsysServer.Get(p, "DS_MERCHANT_CURRENCY")));
+        var (operation, errorCode) = ledger.Use(order, operations => Apply(operations, type, amount, RedsysServer.Get(parameters, "DS_MERCHANT_CURRENCY")));
         if (errorCode != null)
             return Error(errorCode);
 

@@ -20,14 +20,14 @@ internal static class StatusQuery
 
     private static async Task<IResult> Handle(HttpRequest request, RedsysOptions options, Ledger ledger)
     {
-        string messages, version;
+        string messages, versionXml;
         XElement parsed;
         try
         {
             using var reader = new StreamReader(request.Body);
             messages = XElement.Parse(await reader.ReadToEndAsync()).Descendants().First(e => e.Name.LocalName == "cadenaXML").Value;
             parsed = XElement.Parse(messages);
-            version = Regex.Match(messages, "<Version[ >].*</Version>", RegexOptions.Singleline).Value; // the signed text as received
+            versionXml = Regex.Match(messages, "<Version[ >].*</Version>", RegexOptions.Singleline).Value; // the signed text as received
         }
         catch (Exception)
         {
@@ -36,7 +36,7 @@ internal static class StatusQuery
 
         string Value(string name) => (parsed.Descendants(name).FirstOrDefault()?.Value ?? "").Trim();
         var order = Value("Ds_Order");
-        if (!RedsysSignature.VerifyQuery(options.SecretKey, order, version, Value("Signature")))
+        if (!RedsysSignature.VerifyQuery(options.SecretKey, order, versionXml, Value("Signature")))
             return Answer(ErrorMessage(RedsysDefaults.ErrorSignature));
         if (!RedsysServer.IsOwnTerminal(options, Value("Ds_MerchantCode"), Value("Ds_Terminal")))
             return Answer(ErrorMessage(RedsysDefaults.ErrorMerchantConfig));
