@@ -1,4 +1,4 @@
-using System.Globalization;
+using MelveVo.Plugin.Payments.RedsysPayment.Domain.Api;
 
 namespace MelveVo.Plugin.Payments.RedsysPayment;
 
@@ -42,7 +42,7 @@ public static class RedsysDefaults
     /// <summary>
     /// Gets the value for user agent
     /// </summary>
-    public static string UserAgent => $"MelveVo-{decimal.One.ToString("0.0", CultureInfo.InvariantCulture)}";
+    public static string UserAgent => "MelveVo-1.0";
 
     /// <summary>
     /// Gets the value for request timeout in seconds
@@ -247,7 +247,7 @@ public static class RedsysDefaults
     /// <summary>
     /// Gets the value for transaction type of a pre-authorization, which authorizes and does not charge
     /// </summary>
-    public static string TransactionTypeAuthorize => "1";
+    public static string TransactionTypeAuthorize => RedsysTransactionType.Preauthorization;
 
     /// <summary>
     /// Gets the value for Ds_State of a queried operation that is still in progress

@@ -347,7 +347,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Controllers
                 await _redsysPaymentManager.MarkPendingAttemptAsync(
                     customer,
                     pending.OrderNumber,
-                    "Failed",
+                    RedsysPendingAttemptState.Failed,
                     $"{handler}: state {outcome?.State}.",
                     outcome?.Response);
             }

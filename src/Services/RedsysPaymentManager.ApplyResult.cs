@@ -76,9 +76,9 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
 
                 if (!MatchesAmountAndCurrency(result, attempt.AmountMinor, attempt.CurrencyNumeric))
                 {
-                    if (!string.Equals(attempt.State, "AmountMismatch", StringComparison.Ordinal))
+                    if (!string.Equals(attempt.State, RedsysOrderAttempt.AmountMismatch, StringComparison.Ordinal))
                     {
-                        attempt.State = "AmountMismatch";
+                        attempt.State = RedsysOrderAttempt.AmountMismatch;
                         attempt.Response = result.Response;
                         await SaveOrderAttemptsAsync(order, attempts);
 

@@ -98,7 +98,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
                 case RedsysPaymentState.Canceled:
                     if (attempt.State == RedsysPendingAttemptState.Started)
                     {
-                        await MarkPendingAttemptAsync(customer, attempt.OrderNumber, nameof(RedsysPaymentState.Failed), $"Redsys: {state} {result.Response}".Trim(), result.Response);
+                        await MarkPendingAttemptAsync(customer, attempt.OrderNumber, RedsysPendingAttemptState.Failed, $"Redsys: {state} {result.Response}".Trim(), result.Response);
                     }
 
                     if (verboseLogging)
@@ -219,7 +219,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
                     outcome.Warnings.Add(warning);
                     break;
 
-                case nameof(RedsysPaymentState.Failed):
+                case RedsysPendingAttemptState.Failed:
                     outcome.State = RedsysResponseCodes.FailureState(attempt.Response);
                     break;
 

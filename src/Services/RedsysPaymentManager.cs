@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
 using MelveVo.Plugin.Payments.RedsysPayment.Domain;
+using MelveVo.Plugin.Payments.RedsysPayment.Domain.Api;
 using MelveVo.Plugin.Payments.RedsysPayment.Helpers;
 using MelveVo.Plugin.Payments.RedsysPayment.Models;
 using Newtonsoft.Json;
@@ -205,8 +206,8 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
     private static string GetTransactionType(RedsysPaymentSettings settings, string method)
     {
         return settings.TransactMode != TransactMode.AuthorizeAndCapture || RedsysPayMethod.IsBizum(method)
-            ? "1"
-            : "0";
+            ? RedsysTransactionType.Preauthorization
+            : RedsysTransactionType.Sale;
     }
 
     private void InvalidateAttributeCache(int entityId, string keyGroup)
