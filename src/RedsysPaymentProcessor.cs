@@ -210,11 +210,9 @@ public class RedsysPaymentProcessor : BasePlugin, IPaymentMethod
     /// <returns>Additional handling fee</returns>
     public async Task<decimal> GetAdditionalHandlingFeeAsync(IList<ShoppingCartItem> cart)
     {
-        var fee = await _orderTotalCalculationService.CalculatePaymentAdditionalFeeAsync(cart,
+        return await _orderTotalCalculationService.CalculatePaymentAdditionalFeeAsync(cart,
             _redsysPaymentSettings.AdditionalFee,
             _redsysPaymentSettings.AdditionalFeePercentage);
-
-        return fee;
     }
 
     /// <summary>
@@ -284,7 +282,7 @@ public class RedsysPaymentProcessor : BasePlugin, IPaymentMethod
     /// </summary>
     /// <param name="order">Order</param>
     /// <returns>True if the payment can be retried; otherwise false.</returns>
-    public async Task<bool> CanRePostProcessPaymentAsync(Nop.Core.Domain.Orders.Order order)
+    public async Task<bool> CanRePostProcessPaymentAsync(Order order)
     {
         ArgumentNullException.ThrowIfNull(order);
 
@@ -361,7 +359,7 @@ public class RedsysPaymentProcessor : BasePlugin, IPaymentMethod
         // the Ds_Merchant_PayMethods form for it.
         if (method is not null)
         {
-            request.CustomValues.Add(new Nop.Services.Orders.CustomValue(RedsysDefaults.MethodCustomValue, method));
+            request.CustomValues.Add(new CustomValue(RedsysDefaults.MethodCustomValue, method));
         }
 
         if (_showDebugInfo)

@@ -40,7 +40,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment
                 new SystemWarningModel
                 {
                     Level = SystemWarningLevel.CopyrightRemovalKey,
-                    Text = $"{PluginLog.SystemName}" + " " + message,
+                    Text = $"{PluginLog.SystemName} {message}",
                     DontEncode = true
                 });
         }

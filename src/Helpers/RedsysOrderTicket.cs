@@ -13,9 +13,8 @@ public static class RedsysOrderTicket
 
     public static void Issue(Guid orderGuid)
     {
-        var now = DateTime.UtcNow;
-        var expired = now.AddSeconds(-RedsysDefaults.OrderTicketLifetimeSeconds);
-        foreach (var guid in Tickets.Where(t => t.Value < expired).Select(t => t.Key).ToList())
+        var cutoff = DateTime.UtcNow.AddSeconds(-RedsysDefaults.OrderTicketLifetimeSeconds);
+        foreach (var guid in Tickets.Where(t => t.Value < cutoff).Select(t => t.Key).ToList())
             Tickets.TryRemove(guid, out _);
         Tickets[orderGuid] = DateTime.UtcNow;
     }

@@ -5,6 +5,7 @@ using MelveVo.Plugin.Payments.RedsysPayment.Domain;
 using MelveVo.Plugin.Payments.RedsysPayment.Domain.Api;
 using MelveVo.Plugin.Payments.RedsysPayment.Models;
 using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Stores;
 using Nop.Services.Payments;
@@ -25,7 +26,7 @@ public interface IRedsysPaymentManager
     Task<IList<string>> GetAvailableMethodsForCartAsync(IList<ShoppingCartItem> cart, RedsysPaymentSettings settings);
     Task<IList<string>> GetAvailableMethodsForOrderAsync(Order order, RedsysPaymentSettings settings);
     Task<string> GetMethodNameAsync(string method);
-    Task<(decimal Amount, Nop.Core.Domain.Directory.Currency Currency)> GetCurrencyAmountFromOrderAsync(decimal amount, Order order, bool supportMultiCurrency);
+    Task<(decimal Amount, Currency Currency)> GetCurrencyAmountFromOrderAsync(decimal amount, Order order, bool supportMultiCurrency);
     Task<IList<RedsysOrderAttempt>> GetOrderAttemptsAsync(Order order);
     Task<bool> IsCreatedAfterPaymentAsync(Order order);
     string GetOrderMethod(Order order);

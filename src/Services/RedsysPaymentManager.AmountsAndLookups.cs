@@ -89,11 +89,11 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
  
         internal async Task<string> GetFailureMessageAsync(RedsysException exc)
         {
-            if (exc.Is(RedsysPayment.Domain.RedsysErrorCodes.SignatureInvalid))
+            if (exc.Is(RedsysErrorCodes.SignatureInvalid))
             {
                 return await GetResourceStringAsync("RedCorrienteRedsys.KeyErrors.Auths");
             }
-            if (exc.Is(RedsysPayment.Domain.RedsysErrorCodes.EcommerceDisabled))
+            if (exc.Is(RedsysErrorCodes.EcommerceDisabled))
             {
                 return await GetResourceStringAsync("RedCorrienteRedsys.KeyErrors.Service");
             }
@@ -141,10 +141,9 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
                 return string.Format(await GetResourceStringAsync("RedCorrienteRedsys.PaymentMethod.Card"), cardBrandName);
             }
  
-            var name = RedsysPayMethod.IsBizum(method)
+            return RedsysPayMethod.IsBizum(method)
                 ? await GetResourceStringAsync("RedCorrienteRedsys.PaymentMethod.Bizum")
                 : await GetResourceStringAsync("RedCorrienteRedsys.PaymentMethod.Default");
-            return name;
         }
  
         #endregion

@@ -31,10 +31,10 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
             method = RedsysPayMethod.Normalize(method) ?? RedsysPayMethod.Card;
             var transactionType = GetTransactionType(settings, method);
             var orderNumber = RedsysOrderNumber.New();
-            var form = this.BuildRedirectForm(settings, orderNumber, quote.AmountMinor, quote.CurrencyNumeric, transactionType, method, quote.Language, this.BuildDescription(settings, orderNumber), RedsysMerchantData.BuildAfterPayment(store.Id, customer.CustomerGuid, quote.OrderGuid), returnUrl, cancelUrl);
+            var form = BuildRedirectForm(settings, orderNumber, quote.AmountMinor, quote.CurrencyNumeric, transactionType, method, quote.Language, BuildDescription(settings, orderNumber), RedsysMerchantData.BuildAfterPayment(store.Id, customer.CustomerGuid, quote.OrderGuid), returnUrl, cancelUrl);
             var attempt = new RedsysPendingAttempt { OrderNumber = orderNumber, OrderGuid = quote.OrderGuid, StoreId = store.Id, CustomerId = customer.Id, CreatedOnUtc = DateTime.UtcNow, Fingerprint = quote.Fingerprint, OrderTotal = quote.OrderTotal, AmountMinor = quote.AmountMinor, Currency = quote.CurrencyCode, CurrencyNumeric = quote.CurrencyNumeric, Rate = quote.Rate, LanguageId = quote.LanguageId, CurrencyId = quote.CurrencyId, CustomerIp = webHelper.GetCurrentIpAddress(), Method = method, TransactionType = transactionType, State = RedsysPendingAttemptState.Started };
             await SavePendingAttemptAsync(customer, store.Id, attempt);
-            if (verboseLogging) await this.LogAsync($"CART customerId={customer.Id} orderGuid={quote.OrderGuid} orderGuidReused={quote.OrderGuidReused} order={orderNumber} method={method} tt={transactionType} endpoint={form.ActionUrl}{Environment.NewLine}{form.Parameters}");
+            if (verboseLogging) await LogAsync($"CART customerId={customer.Id} orderGuid={quote.OrderGuid} orderGuidReused={quote.OrderGuidReused} order={orderNumber} method={method} tt={transactionType} endpoint={form.ActionUrl}{Environment.NewLine}{form.Parameters}");
             return (form, attempt);
         }
 
@@ -46,7 +46,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
             return (await ListCustomerPendingPaymentsAsync(customer)).SelectMany(r => r.PendingPayment.Attempts).Where(a => a.OrderGuid == orderGuid).OrderByDescending(a => a.CreatedOnUtc).ToList();
         }
 
-        public virtual async System.Threading.Tasks.Task MarkPendingAttemptAsync(Customer customer, string orderNumber, string state, string note = null, string response = null)
+        public virtual async Task MarkPendingAttemptAsync(Customer customer, string orderNumber, string state, string note = null, string response = null)
         {
             if (customer == null || string.IsNullOrWhiteSpace(orderNumber)) return;
             orderNumber = orderNumber.Trim();
@@ -81,7 +81,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
 
                 if (verboseLogging)
                 {
-                    await this.LogAsync($"ORDER {order.Id} order={orderNumber} amount={RedsysCurrencyHelper.Format(amountMinor, currencyNumeric)} Ds_Response={answer.Response}");
+                    await LogAsync($"ORDER {order.Id} order={orderNumber} amount={RedsysCurrencyHelper.Format(amountMinor, currencyNumeric)} Ds_Response={answer.Response}");
                 }
 
                 if (!RedsysResponseCodes.Is(answer.Response, RedsysResponseCodes.OperationAccepted))
@@ -93,13 +93,13 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
                 result.CaptureTransactionId = orderNumber;
                 result.CaptureTransactionResult = answer.Response;
                 result.NewPaymentStatus = PaymentStatus.Paid;
-                await this.SaveOrderNoteAsync(order, $"Redsys charged. Order: {orderNumber}. Amount: {RedsysCurrencyHelper.Format(amountMinor, currencyNumeric)}. Ds_Response: {answer.Response}", false, false);
+                await SaveOrderNoteAsync(order, $"Redsys charged. Order: {orderNumber}. Amount: {RedsysCurrencyHelper.Format(amountMinor, currencyNumeric)}. Ds_Response: {answer.Response}", false, false);
             }
             catch (RedsysException exception)
             {
                 if (verboseLogging)
                 {
-                    await this.LogAsync($"ORDER {order.Id} error {exception.Message}");
+                    await LogAsync($"ORDER {order.Id} error {exception.Message}");
                 }
 
                 result.AddError(await GetFailureMessageAsync(exception));
@@ -108,7 +108,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
             {
                 if (verboseLogging)
                 {
-                    await this.LogAsync($"ORDER {order.Id} error {exception.Message}");
+                    await LogAsync($"ORDER {order.Id} error {exception.Message}");
                 }
 
                 result.AddError(exception.InnerException != null ? exception.InnerException.Message : exception.Message);

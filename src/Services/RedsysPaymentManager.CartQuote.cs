@@ -138,8 +138,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
             await genericAttributeService.SaveAttributeAsync(customer,
                 NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
 
-            var (shoppingCartCalculated, _, _, _, _, _) = await orderTotalCalculationService.GetShoppingCartTotalAsync(cart);
-            var orderTotal = shoppingCartCalculated;
+            var (orderTotal, _, _, _, _, _) = await orderTotalCalculationService.GetShoppingCartTotalAsync(cart);
             if (!orderTotal.HasValue || orderTotal.Value <= decimal.Zero)
                 throw new NopException(await GetResourceStringAsync("大変申し訳ない事です。現在そのような不正居出来ないように都度対応して頂いております。"));
 

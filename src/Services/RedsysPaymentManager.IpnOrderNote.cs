@@ -26,11 +26,11 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
         return RedsysLanguageHelper.Map(language?.LanguageCulture);
     }
 
-    private async Task<string> BuildIpnOrderNoteMessageAsync(MelveVo.Plugin.Payments.RedsysPayment.Domain.Api.RedsysResult result, MelveVo.Plugin.Payments.RedsysPayment.Domain.RedsysOrderAttempt attempt, MelveVo.Plugin.Payments.RedsysPayment.Domain.RedsysPaymentState state, Nop.Core.Domain.Orders.Order order)
+    private async Task<string> BuildIpnOrderNoteMessageAsync(RedsysResult result, RedsysOrderAttempt attempt, RedsysPaymentState state, Order order)
     {
         long amountMinor = result.HasAmount ? result.AmountMinor : attempt.AmountMinor;
         string formattedAmount = RedsysCurrencyHelper.Format(amountMinor, attempt.CurrencyNumeric);
-        string statusText = ((state == MelveVo.Plugin.Payments.RedsysPayment.Domain.RedsysPaymentState.Authorized) ? "Plugins.MelveVo.Payments.RedsysPayment.IpnNote.Authorized" : "Plugins.MelveVo.Payments.RedsysPayment.IpnNote.Failed");
+        string statusText = ((state == RedsysPaymentState.Authorized) ? "Plugins.MelveVo.Payments.RedsysPayment.IpnNote.Authorized" : "Plugins.MelveVo.Payments.RedsysPayment.IpnNote.Failed");
         string differenceNote = null;
         if (attempt.OrderTotal > 0m)
         {
@@ -50,7 +50,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
                 {
                     return null;
                 }
-                differenceNote = string.Concat(formattedAmount, " | current=", RedsysCurrencyHelper.Format(current, attempt.CurrencyNumeric));
+                differenceNote = $"{formattedAmount} | current={RedsysCurrencyHelper.Format(current, attempt.CurrencyNumeric)}";
             }
             catch (Exception ex)
             {
@@ -58,7 +58,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
             }
         }
         string sentText = ((await IsCreatedAfterPaymentAsync(order)) ? "Plugins.MelveVo.Payments.RedsysPayment.IpnNote.NotSent" : "Plugins.MelveVo.Payments.RedsysPayment.IpnNote.Sent");
-        string paidText = ((state == MelveVo.Plugin.Payments.RedsysPayment.Domain.RedsysPaymentState.Authorized) ? "Plugins.MelveVo.Payments.RedsysPayment.IpnNote.Paid" : "Plugins.MelveVo.Payments.RedsysPayment.IpnNote.NotPaid");
+        string paidText = ((state == RedsysPaymentState.Authorized) ? "Plugins.MelveVo.Payments.RedsysPayment.IpnNote.Paid" : "Plugins.MelveVo.Payments.RedsysPayment.IpnNote.NotPaid");
         return $"{statusText}, {result.OrderNumber} | {differenceNote} | {sentText}, {paidText}";
     }
 }

@@ -29,7 +29,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
             order = await orderService.GetOrderByGuidAsync(attempt.OrderGuid);
             if (order == null)
             {
-                var placed = null as Order;
+                Order? placed = null;
 
                 var created = await locker.PerformActionWithLockAsync(
                     string.Format(RedsysDefaults.CreateOrderLockKey, attempt.OrderGuid),

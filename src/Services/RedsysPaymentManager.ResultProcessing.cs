@@ -58,7 +58,7 @@ namespace MelveVo.Plugin.Payments.RedsysPayment.Services
 
             if (!MatchesAmountAndCurrency(result, attempt.AmountMinor, attempt.CurrencyNumeric))
             {
-                await logger.ErrorAsync($"RedSys amount or currency mismatch, the result is ignored. OrderNumber={attempt.OrderNumber}, Importe={RedsysCurrencyHelper.Format(result.AmountMinor, result.CurrencyNumeric)}, Codigo={result.Response}, Esperado={RedsysCurrencyHelper.Format(attempt.AmountMinor, attempt.CurrencyNumeric)}, Customer={customer.Id}, OrderGuid={attempt.OrderGuid}. Please check the payment manually.", null, null);
+                await logger.ErrorAsync($"RedSys amount or currency mismatch, the result is ignored. OrderNumber={attempt.OrderNumber}, Importe={RedsysCurrencyHelper.Format(result.AmountMinor, result.CurrencyNumeric)}, Codigo={result.Response}, Esperado={RedsysCurrencyHelper.Format(attempt.AmountMinor, attempt.CurrencyNumeric)}, Customer={customer.Id}, OrderGuid={attempt.OrderGuid}. Please check the payment manually.");
                 outcome.State = RedsysPaymentState.Unknown;
                 return outcome;
             }

@@ -498,11 +498,10 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
             var storeCurrencyIds = (await currencyService.GetAllCurrenciesAsync(storeId: store.Id))
                 .Select(x => x.Id)
                 .ToArray();
-            var code = currencyCode;
             var matchingCurrency = (await currencyService.GetAllCurrenciesAsync())
                 .FirstOrDefault(x => !x.Deleted
                     && storeCurrencyIds.Contains(x.Id)
-                    && string.Equals(x.CurrencyCode?.Trim(), code, StringComparison.OrdinalIgnoreCase));
+                    && string.Equals(x.CurrencyCode?.Trim(), currencyCode, StringComparison.OrdinalIgnoreCase));
 
             if (matchingCurrency == null)
             {
