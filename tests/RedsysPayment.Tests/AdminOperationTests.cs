@@ -3,7 +3,7 @@ using Nop.Core.Domain.Payments;
 namespace RedsysPayment.Tests;
 
 /// <summary>
-/// Capture, refund and void from the admin through the Redsys REST API; status query when no notification came (J9, J10).
+/// Capture, refund and void from the admin through the Redsys REST API; status query when no notification came.
 /// </summary>
 [Collection(StoreCollection.Name)]
 public class AdminOperationTests(StoreFixture store)

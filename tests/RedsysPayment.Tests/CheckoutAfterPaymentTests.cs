@@ -12,7 +12,7 @@ using Nop.Services.Payments;
 namespace RedsysPayment.Tests;
 
 /// <summary>
-/// Paying first and creating the order after, the order that cannot be created, recurring payments (J6, J11, J13).
+/// Paying first and creating the order after, the order that cannot be created, recurring payments.
 /// </summary>
 [Collection(StoreCollection.Name)]
 public class CheckoutAfterPaymentTests(StoreFixture store)

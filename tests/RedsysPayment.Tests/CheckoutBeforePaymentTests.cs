@@ -12,7 +12,7 @@ using Nop.Services.Payments;
 namespace RedsysPayment.Tests;
 
 /// <summary>
-/// Offering the method, the payment info step and paying an order created before payment (J3, J4, J5, J7, J8).
+/// Offering the method, the payment info step and paying an order created before payment.
 /// </summary>
 [Collection(StoreCollection.Name)]
 public class CheckoutBeforePaymentTests(StoreFixture store)

@@ -8,7 +8,7 @@ using Nop.Services.Payments;
 namespace RedsysPayment.Tests;
 
 /// <summary>
-/// Install, configuration page, licence and debug log (J1, J2, J12, J14).
+/// Install, configuration page, licence and debug log.
 /// </summary>
 [Collection(StoreCollection.Name)]
 public class InstallAndConfigurationTests(StoreFixture store)

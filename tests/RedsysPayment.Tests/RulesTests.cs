@@ -5,7 +5,7 @@ using MelveVo.Plugin.Payments.RedsysPayment.Helpers;
 namespace RedsysPayment.Tests;
 
 /// <summary>
-/// The rules the payment jobs rest on: results, signatures, amounts, languages, merchant data and cart fingerprints.
+/// The rules the payments rest on: results, signatures, amounts, languages, merchant data and cart fingerprints.
 /// </summary>
 public class RulesTests
 {
