@@ -114,7 +114,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
 
                 if (manager.verboseLogging)
                 {
-                    await manager.LogAsync($"RedsysReconciler (checkout): order #{order.Id} ({order.CustomOrderNumber}) guid {attempt.OrderGuid} number {attempt.OrderNumber} created, total {order.OrderTotal} vs gateway total {attempt.OrderTotal}, cartChanged flag {cartChanged}, customer #{customer.Id}, store #{store.Id}");
+                    await manager.LogAsync($"RedsysReconciler (checkout): order #{order.Id} ({order.CustomOrderNumber}) guid {attempt.OrderGuid} number {attempt.OrderNumber} created, total {order.OrderTotal} vs gateway total {attempt.OrderTotal}, validated flag {cartChanged}, customer #{customer.Id}, store #{store.Id}");
                 }
             }
             catch (Exception exception)

@@ -64,7 +64,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
         var shippingOption = await genericAttributeService.GetAttributeAsync<ShippingOption?>(customer, NopCustomerDefaults.SelectedShippingOptionAttribute, storeId);
         var pickupPoint = await genericAttributeService.GetAttributeAsync<PickupPoint?>(customer, NopCustomerDefaults.SelectedPickupPointAttribute, storeId);
 
-        var discounts =
+        var couponCodes =
             await genericAttributeService.GetAttributeAsync<string?>(customer, NopCustomerDefaults.DiscountCouponCodeAttribute)
             + "|"
             + await genericAttributeService.GetAttributeAsync<string?>(customer, NopCustomerDefaults.GiftCardCouponCodesAttribute);
@@ -79,7 +79,7 @@ public partial class RedsysPaymentManager : IRedsysPaymentManager
             pickupKey: pickupPoint == null ? "" : pickupPoint.Id + "|" + pickupPoint.ProviderSystemName,
             billingAddressId: customer.BillingAddressId,
             shippingAddressId: customer.ShippingAddressId,
-            couponCodes: discounts,
+            couponCodes: couponCodes,
             useRewardPoints: useRewards,
             orderTotal: orderTotal,
             currencyCode: currencyCode);
